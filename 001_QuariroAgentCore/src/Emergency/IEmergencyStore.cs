@@ -1,0 +1,13 @@
+using Quariro.Agent.Core.Infrastructure;
+
+namespace Quariro.Agent.Core.Emergency;
+
+/// <summary>The child's private breakaway record: six salted hashes.</summary>
+public interface IEmergencyStore
+{
+    (CacheStatus Status, EmergencyData? Data) Load();
+    /// <summary>
+    /// The bool result is the caller's only sign that the write happened.
+    /// </summary>
+    bool Save(EmergencyData data);
+}

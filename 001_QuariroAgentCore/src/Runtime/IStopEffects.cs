@@ -1,0 +1,14 @@
+using Quariro.Agent.Core.Emergency;
+
+namespace Quariro.Agent.Core.Runtime;
+
+/// <summary>The visible end of a stop: the child sees that a remote hold is on. Through this seam rather
+/// than a concrete overlay, which keeps the agent testable without one.</summary>
+public interface IStopEffects
+{
+    void StopStarted(StopMode mode);
+    /// <summary>
+    /// Takes the mode that ended, so the matching hold is cleared.
+    /// </summary>
+    void StopEnded(StopMode mode);
+}

@@ -1,0 +1,28 @@
+using Quariro.Agent.Core.Runtime;
+using Quariro.Agent.Core.Supervision;
+using Quariro.Agent.Windows.Ipc;
+
+namespace Quariro.Agent.App;
+
+/// <summary>Forwards the shutdown countdown to the guard over its pipe.</summary>
+internal sealed class IpcCountdown : IShutdownCountdown
+{
+    private readonly PipeIpcServer _server;
+
+    public IpcCountdown(PipeIpcServer server) => _server = server;
+
+    public void Show(TimeSpan duration)
+    {
+        // Fractions are truncated, so 59.9 s is sent as 59.
+        _server.Send(new IpcMessage(IpcType.Countdown)
+        {
+            Seconds = (int)duration.TotalSeconds,
+            Reason = "shutdown",
+        });
+    }
+
+    /// <summary>
+    /// Zero seconds on the same message type tells the guard to close the countdown.
+    /// </summary>
+    public void Close() => _server.Send(new IpcMessage(IpcType.Countdown) { Seconds = 0, Reason = "shutdown" });
+}
