@@ -7,7 +7,7 @@ namespace Quariro.Agent.Core.Emergency;
 /// </summary>
 public interface ILockoutStore
 {
-    (CacheStatus Status, LockoutState? Data) Load();
+    (CacheStatus Status, LockoutState State) Load();
     /// <summary>
     /// It is a separate file, so a lockout save does not touch the emergency record.
     /// </summary>

@@ -1,10 +1,15 @@
 namespace Quariro.Agent.Core.Hardening;
 
+/// <summary>
+/// Ordered from full protection to none: Weak accounts are still held, Refused ones cannot be.
+/// </summary>
 public enum AccountVerdict
 {
+    /// <summary>Standard user.</summary>
     Ok,
     /// <summary>Allowed by the owner, but Windows lets an administrator undo every policy this sets.</summary>
     Weak,
+    /// <summary>An account that cannot be held at all.</summary>
     Refused,
 }
 

@@ -52,6 +52,9 @@ public sealed record StopData(
 /// <summary>Seam between the policy core and the stop-session cache on disk.</summary>
 public interface IStopStore
 {
+    /// <summary>
+    /// A Corrupt load must not be read as no stop in force.
+    /// </summary>
     (CacheStatus Status, StopData Data) Load();
     bool Save(StopData data);
 }

@@ -7,6 +7,7 @@ public enum ClaimStatus { Pending, Paired, Invalid }
 
 /// <summary>
 /// The pairing endpoints: asking for a code to show, then polling whether it was claimed.
+/// Every caller here is unauthenticated.
 /// </summary>
 public interface IPairingApi
 {

@@ -10,17 +10,6 @@ namespace Quariro.Agent.Core.Net;
 /// <summary>What the pairing endpoint reports.</summary>
 public sealed record PairingRequestResult(string Code, DateTimeOffset ExpiresAt);
 
-/// <summary>The two endpoints pairing needs. Every caller here is unauthenticated.</summary>
-public interface IPairingApi
-{
-    Task<PairingRequestResult> RequestAsync(
-        string platform, string agentVersion, string installId, string hostname,
-        CancellationToken cancellation);
-
-    Task<ClaimStatus> ClaimAsync(
-        string code, string installId, string claimSecret, CancellationToken cancellation);
-}
-
 /// <summary>
 /// Speaks the agent pairing routes: the request's answer arrives wrapped in
 /// a data object, and the claim route's answers are the HTTP status itself

@@ -170,7 +170,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
         if (IsRevoked) return;
 
         // An empty picture may not switch this computer off or release it.
-        if (message.Desired.Mode == DesiredMode.Unspecified)
+        if (message.Desired.Mode == DesiredMode.Unknown)
         {
             _outbox.SendAck(Ack(message, "rejected"));
             return;
@@ -186,7 +186,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
 
         // A new picture from the server is a decision again: an emergency decision belongs to
         // the period it was taken, not to the machine until the next reboot.
-        if (message.Desired.Mode is DesiredMode.Unlocked or DesiredMode.Shared)
+        if (message.Desired.Mode is DesiredMode.Unlocked or DesiredMode.Released)
             foreach (var window in _windows) window.End();
 
         DisplayReceived?.Invoke(message.Display);
@@ -346,7 +346,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
         var plan = DesiredStatePlanner.Plan(_anchor, _clock.MonotonicMs, _clock.WallNow);
 
         // These are computed from server time, so they are already exact moments to act at.
-        foreach (var at in new[] { plan.LockIn, _warned ? null : plan.WarnIn })
+        foreach (var at in new[] { plan.EmergencyCountdown, _warned ? null : plan.GraceRemaining })
         {
             // Moments already passed are ignored, leaving the one-second poll.
             if (at is { } remaining && remaining > TimeSpan.Zero && remaining < delay)
@@ -383,7 +383,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
         var applied = TryApply(action);
 
         // Reported once, when an unlocked session is locked because its time is up.
-        if (applied && wasUnlocked && action == PlannedAction.Lock && plan is { TimeUp: true })
+        if (applied && wasUnlocked && action == PlannedAction.Lock && plan is { IsEmergencyConfirmRequired: true })
             _outbox.SendEvent(new AgentEventMessage("time-up-lock"));
 
         // The bandwidth limit is attempted on every pass, and a pass only succeeds when both hold.
@@ -394,7 +394,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
 
         // The warning is a courtesy shown once per picture, never the reason the screen locks.
         if (withBandwidth && !_warned
-            && plan is { Action: PlannedAction.Unlock, WarnIn: { } warnIn, LockIn: { } lockIn }
+            && plan is { Action: PlannedAction.Unlock, GraceRemaining: { } warnIn, EmergencyCountdown: { } lockIn }
             && warnIn <= TimeSpan.Zero)
         {
             _warned = true;

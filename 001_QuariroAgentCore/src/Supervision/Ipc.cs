@@ -5,24 +5,6 @@ using Quariro.Agent.Core.Protocol;
 
 namespace Quariro.Agent.Core.Supervision;
 
-public enum IpcType
-{
-    Connection,
-    Paired,
-    Status,
-    RefreshRequest,
-    Displayed,
-    Failure,
-    Exit,
-    LockGranted,
-    ExitGranted,
-    Halt,
-    /// <summary>
-    /// Earlier members number from zero, so Halt is 9 and 10 has no member.
-    /// </summary>
-    Session = 11,
-}
-
 /// <summary>
 /// Scoped, non-secret display vocabulary shared by the launcher and Agent.
 /// Keys never cross IPC; the supervisor stays a relay that never touches the
@@ -233,12 +215,12 @@ public static class SessionViewWire
     }
 
     /// <summary>
-    /// The payload is a schema-1 envelope rather than the bare view, with serverNow repeated at top
-    /// level.
+    /// The payload is the feed's own envelope rather than the bare view, seq 1 with serverNow repeated
+    /// at top level, because TryRead reads it back through ProtocolParser.ParseSession.
     /// </summary>
     private static string Serialize(SessionView view) =>
         JsonSerializer.Serialize(
-            new { schema = 1, session = view, serverNow = view.ServerNow },
+            new { seq = 1, session = view, serverNow = view.ServerNow },
             Options);
 
     private static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
