@@ -15,7 +15,11 @@ public enum EmergencyResult
 	Wrong,
 	LockedOut,
 	NotAvailable,
-	BadFormat
+	BadFormat,
+	/// <summary>The service could not be reached.</summary>
+	Unavailable,
+	/// <summary>An answer the overlay cannot read.</summary>
+	Unreadable
 }
 
 public sealed record StopRequest(string Text, StopMode Mode, int? Minutes);

@@ -10,7 +10,7 @@ namespace Quariro.Agent.Windows.Ipc;
 internal static class AdminPipe
 {
     /// <summary>
-    /// Any unrecognised code, including an empty one, maps to WrongCode.
+    /// Any unrecognised code, including an empty one, maps to Wrong.
     /// </summary>
     public static StopOutcome ParseOutcome(string code) => code switch
     {
@@ -18,6 +18,6 @@ internal static class AdminPipe
         "lockedout" => StopOutcome.LockedOut,
         "notavailable" => StopOutcome.NotAvailable,
         "badformat" => StopOutcome.BadFormat,
-        _ => StopOutcome.WrongCode,
+        _ => StopOutcome.Wrong,
     };
 }

@@ -88,10 +88,10 @@ public static class ResumeCommand
 
         switch (attempt.Outcome)
         {
-            case StopOutcome.Resumed:
+            case StopOutcome.Opened:
                 await output.WriteLineAsync("done");
                 return 0;
-            case StopOutcome.Locked:
+            case StopOutcome.LockedOut:
                 // Seconds round up to whole minutes with a floor of one, for example 61 s to 2 min
                 // and 0 s to 1 min.
                 await output.WriteLineAsync($"wait {Math.Max(1, (int)Math.Ceiling(attempt.LockoutSeconds / 60.0))} min");

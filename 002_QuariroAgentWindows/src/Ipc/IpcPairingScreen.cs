@@ -7,7 +7,7 @@ namespace Quariro.Agent.Windows.Ipc;
 public sealed class IpcPairingScreen : IPairingScreen
 {
     /// <summary>
-    /// Both calls send a State message; the linked confirmation differs from a pairing code only by
+    /// Both calls send a Pair message; the linked confirmation differs from a pairing code only by
     /// Code being "LINKED", with no device name.
     /// </summary>
     private readonly IIpcOutbox _server;
@@ -17,9 +17,9 @@ public sealed class IpcPairingScreen : IPairingScreen
 
     /// <inheritdoc />
     public void ShowCode(string code, string deviceName) =>
-        _server.Send(new IpcMessage(IpcType.State, DeviceName: deviceName, Code: code));
+        _server.Send(new IpcMessage(IpcType.Pair, DeviceName: deviceName, Code: code));
 
     /// <inheritdoc />
     public void ShowLinked() =>
-        _server.Send(new IpcMessage(IpcType.State, Code: "LINKED"));
+        _server.Send(new IpcMessage(IpcType.Pair, Code: "LINKED"));
 }

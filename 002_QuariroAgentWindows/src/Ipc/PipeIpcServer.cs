@@ -63,11 +63,11 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
         {
             // Only the latest show/hide, pairing and connection messages are kept for replay.
             // Warnings and results are sent once and are lost if no client is connected.
-            if (message.Type is IpcType.ShowOverlay or IpcType.HideOverlay)
+            if (message.Type is IpcType.Show or IpcType.Hide)
                 _lastMode = message;
-            if (message.Type == IpcType.PairingState)
+            if (message.Type == IpcType.Pair)
                 _lastPair = message;
-            if (message.Type == IpcType.ConnectionState)
+            if (message.Type == IpcType.Connection)
                 _lastConnection = message;
         }
         // Fire-and-forget. With no client the write is dropped, but the state recorded above still
@@ -91,7 +91,7 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
 
     public void SendConnection(bool connected)
     {
-        Send(new IpcMessage(IpcType.ConnectionState, Mode: connected ? "online" : "offline"));
+        Send(new IpcMessage(IpcType.Connection, Mode: connected ? "online" : "offline"));
     }
 
     /// <summary>
@@ -228,7 +228,7 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
             IpcMessage? message = IpcCodec.Decode(body, 4096);
             // Requests are handled one at a time: the next frame is not read until the result has
             // been written.
-            if (message is not null && message.Type == IpcType.EmergencyTry &&
+            if (message is not null && message.Type == IpcType.Emergency &&
                 message.Code is { } digits && _emergency is not null)
             {
                 // The unlock itself may block: never on the loop.
@@ -239,7 +239,7 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
                 continue;
             }
             IpcMessage? stopMessage = IpcCodec.Decode(body, 4096);
-            if (stopMessage is not null && stopMessage.Type == IpcType.StopTry &&
+            if (stopMessage is not null && stopMessage.Type == IpcType.Stop &&
                 stopMessage.Code is { } stopDigits && _stopHandler is not null)
             {
                 // A missing or unknown mode becomes None and is still passed to the handler.

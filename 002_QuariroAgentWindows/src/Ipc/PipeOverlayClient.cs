@@ -87,7 +87,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
                 TaskCreationOptions.RunContinuationsAsynchronously);
             _reply = reply;
             await pipe.WriteAsync(IpcCodec.Encode(
-                new IpcMessage(IpcType.EmergencyTry, Code: digits)));
+                new IpcMessage(IpcType.Emergency, Code: digits)));
             await pipe.FlushAsync();
             // The answer may never come — the service might vanish mid-unlock —
             // so the wait is bounded.
@@ -113,7 +113,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
             _stopReply = reply;
             // Anything other than Full is sent as "pause".
             string mode = request.Mode == StopMode.Full ? "full" : "pause";
-            await pipe.WriteAsync(IpcCodec.Encode(new IpcMessage(IpcType.StopTry,
+            await pipe.WriteAsync(IpcCodec.Encode(new IpcMessage(IpcType.Stop,
                 Code: request.Text, Mode: mode, Minutes: request.Minutes)));
             await pipe.FlushAsync();
             return await reply.Task.WaitAsync(ReplyTimeout);
@@ -129,7 +129,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
     {
         switch (message.Type)
         {
-            case IpcType.ShowOverlay:
+            case IpcType.Show:
                 // The display details are applied before showing. Missing names default to empty
                 // and the locale to "en".
                 _overlay.SetDisplay(new DisplayInfo(
@@ -137,10 +137,10 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
                     message.Locale ?? "en"));
                 _overlay.Show();
                 break;
-            case IpcType.HideOverlay:
+            case IpcType.Hide:
                 _overlay.Hide();
                 break;
-            case IpcType.Warning:
+            case IpcType.Warn:
                 // A shutdown warning with seconds left shows the countdown;
                 // without them it closes the countdown.
                 if (message.Code == "shutdown")
@@ -155,7 +155,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
                 if (message.SecondsLeft is int seconds)
                     _overlay.Warn(TimeSpan.FromSeconds(seconds));
                 break;
-            case IpcType.PairingState:
+            case IpcType.Pair:
                 // "LINKED" is a status. Any other code is shown to the user as the pairing code.
                 if (message.Code == "LINKED")
                     _pairing?.ShowLinked();
@@ -170,13 +170,13 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
                     reply.TrySetResult(new EmergencyAttempt(result, message.SecondsLeft ?? 0));
                 }
                 break;
-            case IpcType.SessionView:
+            case IpcType.Session:
                 // A window the reader would refuse must not throw here: the pipe
                 // read loop needs no second error path for one bad message.
                 if (!SessionViewWire.TryRead(message, out SessionView view)) break;
                 SessionViewReceived?.Invoke(view);
                 break;
-            case IpcType.ConnectionState:
+            case IpcType.Connection:
                 // Any mode other than "online", including none, counts as offline.
                 ConnectionChanged?.Invoke(message.Mode == "online");
                 break;
@@ -240,20 +240,20 @@ public sealed class IpcOverlay : IOverlay
             _shown = true;
             display = _display;
         }
-        _server.Send(new IpcMessage(IpcType.ShowOverlay, LoungeName: display.LoungeName,
+        _server.Send(new IpcMessage(IpcType.Show, LoungeName: display.LoungeName,
             DeviceName: display.DeviceName, Locale: display.Locale));
     }
 
     public void Hide()
     {
         lock (_gate) _shown = false;
-        _server.Send(new IpcMessage(IpcType.HideOverlay));
+        _server.Send(new IpcMessage(IpcType.Hide));
     }
 
     /// <summary>
     /// The fraction is truncated: 90.7 s is sent as 90.
     /// </summary>
     public void Warn(TimeSpan untilLock) =>
-        _server.Send(new IpcMessage(IpcType.Warning,
+        _server.Send(new IpcMessage(IpcType.Warn,
             SecondsLeft: (int)untilLock.TotalSeconds, Locale: _display.Locale));
 }

@@ -93,9 +93,9 @@ internal sealed class EmergencyEntry
             _digits.Clear();
             Render(OverlayText.EmergencyResult(
                 _locale, attempt.Result, attempt.LockoutSeconds));
-            // Only Unlocked ends the entry. Any other result leaves the keypad open for another
+            // Only Opened ends the entry. Any other result leaves the keypad open for another
             // try.
-            if (attempt.Result == EmergencyResult.Unlocked)
+            if (attempt.Result == EmergencyResult.Opened)
                 IsActive = false;
         }
         catch (Exception e) when (e is IOException or TimeoutException

@@ -9,15 +9,9 @@ public interface IEmergencyGateway
     Task<EmergencyAttempt> TryAsync(string digits);
 }
 
-/// <summary>The call to unblock and restore from the panel.</summary>
+/// <summary>The call to unblock and restore from the panel: passes a stop request on and reports whether it was accepted.</summary>
 public interface IStopGateway
 {
     /// <summary>Sends the stop request and returns the agent's result.</summary>
     Task<StopAttempt> TryAsync(StopRequest request);
 }
-
-/// <summary>
-/// Underlying values follow declaration order, 0 to 2, so reordering members changes any numeric
-/// comparison or stored value.
-/// </summary>
-internal enum StripLevel { Normal, Warning, Critical }

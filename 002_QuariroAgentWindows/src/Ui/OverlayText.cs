@@ -32,12 +32,12 @@ public static class OverlayText {
     /// values added later.
     /// </summary>
     public static string EmergencyResult(string locale, EmergencyResult result, int lockoutSeconds) => result switch {
-        Core.Emergency.EmergencyResult.Unlocked => locale == "ar" ? "تم فتح الحاسوب" : "Opening this PC",
+        Core.Emergency.EmergencyResult.Opened => locale == "ar" ? "تم فتح الحاسوب" : "Opening this PC",
         Core.Emergency.EmergencyResult.LockedOut => locale == "ar"
             ? "محاولات كثيرة. انتظر " + Format(TimeSpan.FromSeconds(lockoutSeconds))
             : "Too many tries. Wait " + Format(TimeSpan.FromSeconds(lockoutSeconds)),
-        Core.Emergency.EmergencyResult.NoCodesProvisioned => locale == "ar" ? "لا توجد رموز طوارئ على هذا الحاسوب. اطلب من المالك طباعتها." : "No emergency codes on this PC",
-        Core.Emergency.EmergencyResult.Malformed => locale == "ar" ? "الرمز 14 رقمًا" : "The code has 14 digits",
+        Core.Emergency.EmergencyResult.NotAvailable => locale == "ar" ? "لا توجد رموز طوارئ على هذا الحاسوب. اطلب من المالك طباعتها." : "No emergency codes on this PC",
+        Core.Emergency.EmergencyResult.BadFormat => locale == "ar" ? "الرمز 14 رقمًا" : "The code has 14 digits",
         _ => locale == "ar" ? "الرمز غير صحيح" : "That code is not right",
     };
 
@@ -64,14 +64,17 @@ public static class OverlayText {
     /// listed, and lockoutSeconds is used only by LockedOut.
     /// </summary>
     public static string StopResult(string locale, StopOutcome outcome, int lockoutSeconds) => outcome switch {
-        StopOutcome.Stopped => locale == "ar" ? "تم فتح الحاسوب" : "Opening this PC",
+        StopOutcome.Opened => locale == "ar" ? "تم فتح الحاسوب" : "Opening this PC",
         StopOutcome.LockedOut => locale == "ar"
             ? "محاولات كثيرة. انتظر " + Format(TimeSpan.FromSeconds(lockoutSeconds))
             : "Too many tries. Wait " + Format(TimeSpan.FromSeconds(lockoutSeconds)),
-        StopOutcome.NoPasswordProvisioned => locale == "ar" ? "لا توجد كلمة مرور على هذا الحاسوب. اطلب من المالك." : "No password on this PC",
-        StopOutcome.PasswordTooShort => locale == "ar" ? "كلمة المرور 6 أحرف على الأقل" : "The password has at least 6 characters",
+        StopOutcome.NotAvailable => locale == "ar" ? "لا توجد كلمة مرور على هذا الحاسوب. اطلب من المالك." : "No password on this PC",
+        StopOutcome.BadFormat => locale == "ar" ? "كلمة المرور 6 أحرف على الأقل" : "The password has at least 6 characters",
         _ => locale == "ar" ? "كلمة المرور غير صحيحة" : "That password is not right",
     };
+
+    /// <summary>Shown under the prompt while the password is being checked.</summary>
+    public static string Checking(string locale) => locale == "ar" ? "جارٍ التحقق…" : "Checking…";
 
     public static string PairingTitle(string locale) => locale == "ar" ? "اربط هذا الحاسوب" : "Link this PC";
 

@@ -95,22 +95,22 @@ internal sealed class OverlayWindow : Window
         {
             _entry = new(
                 locale,
-                showEmergencyState: text =>
+                show: text =>
                 {
                     emergencyLine.Text = text;
                     strip.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
                 },
-                emergencyEntry: gateway is null ? null : new(gateway, locale, text =>
+                emergency: gateway is null ? null : new(gateway, locale, text =>
                 {
                     emergencyLine.Text = text;
                     strip.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
                 }),
-                stopEntry: stopGateway is null ? null : new(stopGateway, locale, text =>
+                stop: stopGateway is null ? null : new(stopGateway, locale, text =>
                 {
                     emergencyLine.Text = text;
                     strip.Visibility = string.IsNullOrEmpty(text) ? Visibility.Collapsed : Visibility.Visible;
                 }),
-                showAbout: on =>
+                showInfo: on =>
                 {
                     lockCard.Visibility = on ? Visibility.Collapsed : Visibility.Visible;
                     infoCard.Visibility = on ? Visibility.Visible : Visibility.Collapsed;

@@ -89,13 +89,13 @@ internal sealed class SessionStripWindow : Window
     public void SetMode(StripMode mode)
     {
         _strip.Visibility = mode == StripMode.Expanded ? Visibility.Visible : Visibility.Collapsed;
-        _badge.Visibility = mode == StripMode.Minibadge ? Visibility.Visible : Visibility.Collapsed;
+        _badge.Visibility = mode == StripMode.Minimized ? Visibility.Visible : Visibility.Collapsed;
         _handle.Visibility = mode == StripMode.Hidden ? Visibility.Visible : Visibility.Collapsed;
 
         // The default arm covers Expanded and any other value.
         var (width, height) = mode switch
         {
-            StripMode.Minibadge => (BadgeWidth, BadgeHeight),
+            StripMode.Minimized => (BadgeWidth, BadgeHeight),
             StripMode.Hidden => (HandleSize, HandleSize),
             _ => (StripWidth, StripHeight),
         };

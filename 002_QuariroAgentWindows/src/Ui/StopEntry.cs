@@ -6,12 +6,6 @@ using Quariro.Agent.Core.Emergency;
 
 namespace Quariro.Agent.Windows.Ui;
 
-/// <summary>Passes a stop request on and reports whether it was accepted.</summary>
-public interface IStopGateway
-{
-	Task<StopAttempt> TryAsync(StopRequest request);
-}
-
 /// <summary>Hands a stop request straight to the stop controller, off the
 /// calling thread.</summary>
 public sealed class DirectStopGateway : IStopGateway
@@ -158,7 +152,7 @@ internal sealed class StopEntry
 		};
 		if (minutes is int chosen)
 		{
-			ToPassword(StopMode.UntilTime, chosen);
+			ToPassword(StopMode.Pause, chosen);
 		}
 	}
 
@@ -214,8 +208,8 @@ internal sealed class StopEntry
 		_phase = Phase.Busy;
 		_show(_message + Environment.NewLine + OverlayText.Checking(_locale));
 
-		var attempt = await _gateway.TryAsync(new StopRequest(_mode, _text.ToString(), _minutes));
-		if (attempt.Accepted)
+		var attempt = await _gateway.TryAsync(new StopRequest(_text.ToString(), _mode, _minutes));
+		if (attempt.Outcome == StopOutcome.Opened)
 		{
 			Close();
 			return;
@@ -225,7 +219,7 @@ internal sealed class StopEntry
 		_phase = Phase.Password;
 		// After a refusal the buffer is cleared and the message is replaced, so the next submit
 		// starts fresh.
-		_message = attempt.RetryText ?? FirstLaunchText.For(_locale);
+		_message = OverlayText.StopResult(_locale, attempt.Outcome, attempt.LockoutSeconds);
 		RenderPassword();
 	}
 

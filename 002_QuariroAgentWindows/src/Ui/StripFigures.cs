@@ -3,7 +3,9 @@ using Quariro.Agent.Core.Protocol;
 
 namespace Quariro.Agent.Windows.Ui;
 
-/// <summary>How worrying the remaining time of the running mode presently looks.</summary>
+/// <summary>How worrying the remaining time of the running mode presently looks.
+/// Underlying values follow declaration order, 0 to 2, so reordering members changes any numeric
+/// comparison or stored value.</summary>
 public enum StripLevel
 {
 	Normal,
