@@ -109,9 +109,9 @@ internal sealed class AgentWorker : BackgroundService
             new FileLockoutStore(Path.Combine(folder, "entry-lockout.json")), clock);
         var emergency = new EmergencyController(
             new FileEmergencyStore(Path.Combine(folder, "emergency.json")), clock, outbox,
-            attemptLockout: entryLockout);
+            lockout: entryLockout);
         var stop = new StopController(new FileStopStore(Path.Combine(folder, "stop.json")), clock, outbox,
-            attemptLockout: entryLockout);
+            lockout: entryLockout);
         // Declared with await using so the pipe is disposed when RunAsync returns, after the loop
         // and the awaited tasks.
         await using var pipe = new PipeIpcServer(
@@ -134,12 +134,12 @@ internal sealed class AgentWorker : BackgroundService
             outbox,
             WindowsShutdown.Normal,
             WindowsShutdown.Forced,
-            () => runtime?.CurrentAction == PlannedAction.Shutdown);
+            () => runtime?.CurrentAction == PlannedAction.Unlock);
         // The lambda reads the coordinator at call time, so it sees the instance assigned above.
         var stopEffects = new StopPolicyEffects(policyKeeper, () => coordinator?.CancelPending());
 
         runtime = new AgentRuntime(
-            new WindowsAdapter(overlay, coordinator, bandwidthLimiter: null), new FileStateCache(Path.Combine(folder, "state.json")),
+            new WindowsAdapter(overlay, coordinator, limiter: null), new FileStateCache(Path.Combine(folder, "state.json")),
             outbox, clock, credentials, emergency, stop, stopEffects);
         runtime.DisplayReceived += overlay.SetDisplay;
         runtime.SessionViewChanged += pipe.SendSession;

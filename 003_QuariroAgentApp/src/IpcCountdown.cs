@@ -14,15 +14,11 @@ internal sealed class IpcCountdown : IShutdownCountdown
     public void Show(TimeSpan duration)
     {
         // Fractions are truncated, so 59.9 s is sent as 59.
-        _server.Send(new IpcMessage(IpcType.Countdown)
-        {
-            Seconds = (int)duration.TotalSeconds,
-            Reason = "shutdown",
-        });
+        _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: (int)duration.TotalSeconds, Code: "shutdown"));
     }
 
     /// <summary>
-    /// Zero seconds on the same message type tells the guard to close the countdown.
+    /// Zero seconds on the same shutdown warning tells the guard to close the countdown.
     /// </summary>
-    public void Close() => _server.Send(new IpcMessage(IpcType.Countdown) { Seconds = 0, Reason = "shutdown" });
+    public void Close() => _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: 0, Code: "shutdown"));
 }

@@ -229,14 +229,14 @@ public static partial class Program
                 AccountVerdict verdict = AccountCheck.Evaluate(
                     accounts.IsAdministrator(sid),
                     args.Contains("--allow-admin"));
-                if (verdict == AccountVerdict.BlockAdministrator)
+                if (verdict == AccountVerdict.Refused)
                 {
                     throw new InvalidOperationException(
                         "That account is an administrator. Use a standard customer account (policies are never written for an administrator).");
                 }
 
                 // Nothing is written in this case, but the command still exits 0.
-                if (verdict == AccountVerdict.AllowedWithClearedFlag)
+                if (verdict == AccountVerdict.Weak)
                 {
                     Console.Error.WriteLine(
                         "Administrator allowed: the policies are NOT applied and this PC is reported weak.");
