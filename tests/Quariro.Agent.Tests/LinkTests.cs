@@ -43,6 +43,11 @@ public class LinkTests
         Assert.True(Rig.Eventually(() => rig.Ipc.Last?.Type == IpcType.Hide));
         server.Event("ack", ack => (string?)ack["reason"] == "applied" && (long?)ack["seq"] == 2);
 
+        var rotated = new string('R', 43);
+        server.Order(new { emit = "rotate", payload = new { token = rotated } });
+        server.Event("rotateAck", ack => (string?)ack["tokenHashPrefix"] == TokenRotation.HashPrefix(rotated));
+        Assert.Equal(rotated, credentials.Token);
+
         await stop.CancelAsync();
         await run.WaitAsync(TimeSpan.FromSeconds(10));
         server.Event("stopping");
