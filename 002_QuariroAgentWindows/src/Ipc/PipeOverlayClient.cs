@@ -194,6 +194,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
     private static EmergencyResult ParseResult(string? code) => code switch
     {
         "opened" => EmergencyResult.Opened,
+        "wrong" => EmergencyResult.Wrong,
         "lockedout" => EmergencyResult.LockedOut,
         "notavailable" => EmergencyResult.NotAvailable,
         "badformat" => EmergencyResult.BadFormat,
