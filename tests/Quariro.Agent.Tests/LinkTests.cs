@@ -54,6 +54,39 @@ public class LinkTests
     }
 
     [Fact]
+    public async Task A_revoke_releases_the_pc_wipes_the_link_and_ends_the_dialling()
+    {
+        using var server = new StandIn();
+        server.Order(new { accept = "token-revoked" });
+        var credentials = new InMemoryCredentialStore();
+        credentials.SetToken("token-revoked");
+        var transport = new SocketIoTransport(server.BaseUrl, allowInsecureDevelopment: true);
+        var rig = new Rig(outbox: new TransportOutbox(transport), credentials: credentials);
+        var run = new AgentHost(rig.Runtime, transport, credentials).RunAsync(CancellationToken.None);
+        server.Event("hello");
+        Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
+
+        server.Order(new { emit = "revoked" });
+
+        await run.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(IpcType.Hide, rig.Ipc.Last!.Type);
+        Assert.Null(credentials.Token);
+        Assert.True(rig.Runtime.IsRevoked);
+    }
+
+    [Fact]
+    public void The_close_reason_picks_the_reconnect_delay()
+    {
+        Assert.Null(ReconnectPolicy.Delay("revoked", 0, 0.5));
+        Assert.Equal(TimeSpan.FromSeconds(60), ReconnectPolicy.Delay("replaced", 0, 0.5));
+        Assert.Equal(TimeSpan.FromSeconds(15), ReconnectPolicy.Delay("shutdown", 0, 0.5));
+        Assert.Equal(TimeSpan.Zero, ReconnectPolicy.Delay("silent", 9, 0.5));
+        Assert.Equal(TimeSpan.FromSeconds(4), ReconnectPolicy.Delay("Revoked", 3, 0.5));
+        Assert.Equal(TimeSpan.FromSeconds(1), ReconnectPolicy.Delay("invalid", 0, 1));
+        Assert.Equal(TimeSpan.FromSeconds(60), ReconnectPolicy.Delay("invalid", 40, 1));
+    }
+
+    [Fact]
     public async Task Pairing_shows_the_code_stores_the_claim_secret_and_the_server_then_accepts_only_that_token()
     {
         using var server = new StandIn();
