@@ -136,6 +136,8 @@ public class UpdateTests
         Assert.Equal(ManifestRejection.Malformed, Verify(Manifest(extra: 1)));
         Assert.Equal(ManifestRejection.Malformed, Verify(System.Text.Encoding.UTF8.GetBytes(
             System.Text.Encoding.UTF8.GetString(Manifest()).Replace("\"mandatory\":false", "\"mandatory\":\"no\""))));
+        Assert.Equal(ManifestRejection.Malformed, Verify(System.Text.Encoding.UTF8.GetBytes(
+            System.Text.Encoding.UTF8.GetString(Manifest()).Replace("\"sequence\":7", "\"sequence\":\"7\""))));
         Assert.Equal(ManifestRejection.Malformed, Verify("[1]"u8.ToArray()));
         Assert.Equal(ManifestRejection.KeyRevoked, Verify(Manifest(revoked: ["k1"])));
         Assert.Equal(ManifestRejection.WrongPlatform, Verify(Manifest(platform: "linux")));

@@ -24,7 +24,9 @@ public static partial class ManifestVerifier
             string[] texts = ["version", "platform", "packageUrl", "packageSha256", "minAgentVersion"];
             var revoked = root.GetProperty("revokedKeyIds");
             var mandatory = root.GetProperty("mandatory");
-            if (!root.GetProperty("sequence").TryGetInt64(out var sequence)
+            // TryGetInt64 throws on anything but a number, so the kind is checked first.
+            if (root.GetProperty("sequence").ValueKind != JsonValueKind.Number
+                || !root.GetProperty("sequence").TryGetInt64(out var sequence)
                 || root.GetProperty("issuedAt").ValueKind != JsonValueKind.String
                 || root.GetProperty("validUntil").ValueKind != JsonValueKind.String
                 || !TryDate(root.GetProperty("issuedAt"), out var issuedAt)
