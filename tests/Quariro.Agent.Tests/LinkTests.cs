@@ -1,3 +1,4 @@
+using Quariro.Agent.Core.Emergency;
 using Quariro.Agent.Core.Infrastructure;
 using Quariro.Agent.Core.Net;
 using Quariro.Agent.Core.Supervision;
@@ -65,6 +66,9 @@ public class LinkTests
         var run = new AgentHost(rig.Runtime, transport, credentials).RunAsync(CancellationToken.None);
         server.Event("hello");
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
+        server.Order(new { emit = "emergencyHashes", payload = new { fromIndex = 1, hashes = new[] { Rig.Hash("12345678901234") } } });
+        server.Order(new { emit = "stopPassword", payload = new { version = 1, branchHash = Rig.StopHash("lounge-owner") } });
+        Assert.True(Rig.Eventually(() => rig.Stop.HasPassword));
 
         server.Order(new { emit = "revoked" });
 
@@ -72,6 +76,8 @@ public class LinkTests
         Assert.Equal(IpcType.Hide, rig.Ipc.Last!.Type);
         Assert.Null(credentials.Token);
         Assert.True(rig.Runtime.IsRevoked);
+        Assert.Equal(EmergencyResult.NotAvailable, rig.Emergency.TryCode("12345678901234").Result);
+        Assert.Equal(StopOutcome.NotAvailable, rig.Stop.TryStop("lounge-owner", StopMode.Pause, 30).Outcome);
     }
 
     [Fact]

@@ -268,6 +268,13 @@ public sealed class AgentHost
                 // host is stopping, which the loop condition sees next.
             }
         }
+
+        // What was queued before the loops ended still runs, in order, so a revoke that closed
+        // the connection always reaches the runtime.
+        while (_inbox.Reader.TryRead(out var work))
+        {
+            Guarded("event", work);
+        }
     }
 
     // A fault is swallowed so it cannot stop the worker, and reported by its
