@@ -1,3 +1,4 @@
+using Quariro.Agent.Core.Infrastructure;
 using Quariro.Agent.Core.Protocol;
 using Quariro.Agent.Core.Supervision;
 
@@ -70,6 +71,26 @@ public class StateTests
         rig.Runtime.Tick();
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
         Assert.Equal("time-up-lock", Assert.Single(rig.Recorded.Of<AgentEventMessage>()).Kind);
+    }
+
+    [Fact]
+    public void An_unlinked_pc_stays_released_across_ticks_until_a_token_is_stored_and_an_unreadable_link_locks()
+    {
+        var unlinked = new Rig(credentials: new InMemoryCredentialStore());
+        unlinked.Runtime.Start();
+        unlinked.Clock.Advance(TimeSpan.FromSeconds(1));
+        unlinked.Runtime.Tick();
+        unlinked.Runtime.Tick();
+        Assert.Equal(IpcType.Hide, Assert.Single(unlinked.Ipc.Sent).Type);
+
+        unlinked.Credentials.SetToken("token-paired");
+        unlinked.Runtime.Tick();
+        Assert.Equal(IpcType.Show, unlinked.Ipc.Last!.Type);
+
+        var unreadable = new Rig(credentials: new InMemoryCredentialStore { LinkUnreadable = true });
+        unreadable.Runtime.Start();
+        unreadable.Runtime.Tick();
+        Assert.Equal(IpcType.Show, Assert.Single(unreadable.Ipc.Sent).Type);
     }
 
     [Fact]

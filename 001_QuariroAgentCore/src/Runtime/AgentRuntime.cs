@@ -320,6 +320,14 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
     {
         if (IsRevoked) return;
 
+        // Start's release holds while nothing is linked; a stored token or an unreadable link
+        // reconciles as before.
+        if (_credentials.Token == null && !_credentials.LinkUnreadable)
+        {
+            TryApply(PlannedAction.Release);
+            return;
+        }
+
         var now = _clock.WallNow;
         // The tamper event is sent only on the change into the tampered state.
         if (_guard.Observe(now) && !IsTampered)
