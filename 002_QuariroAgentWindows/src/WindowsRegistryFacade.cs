@@ -35,7 +35,7 @@ public sealed class WindowsRegistryFacade : IRegistryFacade
         using var key = Registry.Users.OpenSubKey(
             sid + @"\" + subKey,
             RegistryKeyPermissionCheck.ReadWriteSubTree,
-            RegistryRights.ReadPermissions | RegistryRights.ChangePermissions);
+            RegistryRights.ReadPermissions | RegistryRights.ChangePermissions | RegistryRights.TakeOwnership);
         // A key that does not exist is left alone, so nothing is locked for it.
         if (key is null) return;
 
