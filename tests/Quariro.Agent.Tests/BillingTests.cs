@@ -62,5 +62,22 @@ public class BillingTests
         Assert.Equal("37.50 EGP", open.Cost);
     }
 
+    [Fact]
+    public void A_session_view_from_the_server_reaches_the_strips_source_and_an_older_seq_is_ignored()
+    {
+        var rig = new Rig();
+        var seen = new List<string>();
+        rig.Runtime.SessionViewChanged += view => seen.Add(view.Kind);
+        SessionViewMessage Message(long seq, string kind) => ProtocolParser.ParseSession($$$"""
+            {"seq":{{{seq}}},"serverNow":"{{{Now:O}}}","session":{"kind":"{{{kind}}}","startedAt":"{{{Now:O}}}",
+             "serverNow":"{{{Now:O}}}","currency":"EGP","lockAt":null,"devices":[],"items":[]}}
+            """)!;
+
+        rig.Runtime.OnSession(Message(2, "timed"));
+        rig.Runtime.OnSession(Message(1, "open"));
+
+        Assert.Equal(["timed"], seen);
+    }
+
     private static (string, string, StripLevel, bool) Parts(StripFigures f) => (f.Label, f.Value, f.Level, f.LastMinute);
 }

@@ -28,8 +28,13 @@ public class EmergencyTests
         Assert.Equal(IpcType.Hide, rig.Ipc.Last!.Type);
         Assert.Equal(100, Assert.Single(rig.Recorded.Of<EmergencyUsedMessage>()).Index);
         Assert.Equal(EmergencyResult.Wrong, rig.Emergency.TryCode("12345678901234").Result);
+        rig.Runtime.OnLinkEstablished();
+        Assert.Equal([100, 100], rig.Recorded.Of<EmergencyUsedMessage>().Select(m => m.Index));
 
-        rig.Clock.Advance(TimeSpan.FromMinutes(61));
+        rig.Clock.Advance(TimeSpan.FromMinutes(60) - TimeSpan.FromSeconds(1));
+        rig.Runtime.Tick();
+        Assert.Equal(IpcType.Hide, rig.Ipc.Last!.Type);
+        rig.Clock.Advance(TimeSpan.FromSeconds(2));
         rig.Runtime.Tick();
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
     }

@@ -66,7 +66,9 @@ public class StateTests
         Assert.Equal(300, Assert.Single(warnings).SecondsLeft);
         Assert.Empty(rig.Recorded.Of<AgentEventMessage>());
 
+        // The wall clock set back within the tolerance gives no time back: the monotonic figure locks.
         rig.Clock.Advance(TimeSpan.FromMinutes(5));
+        rig.Clock.WallNow -= TimeSpan.FromMinutes(4);
         rig.Runtime.Tick();
         rig.Runtime.Tick();
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);

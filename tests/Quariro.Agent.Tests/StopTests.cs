@@ -31,7 +31,9 @@ public class StopTests
         var stopped = Assert.Single(rig.Recorded.Of<ProgramStoppedMessage>());
         Assert.Equal(("pause", 30), (stopped.Mode, stopped.Minutes));
 
+        // The wall clock set back within the tolerance gives no time back: the monotonic figure ends the pause.
         rig.Clock.Advance(TimeSpan.FromMinutes(31));
+        rig.Clock.WallNow -= TimeSpan.FromMinutes(4);
         rig.Runtime.Tick();
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
         Assert.Single(rig.Recorded.Of<ProgramResumedMessage>());
@@ -116,5 +118,7 @@ public class StopTests
         await Run(true, "wrong-one", channel);
         await Run(true, "wrong-two", channel);
         Assert.Equal("1 wait 5 min", await Run(true, "wrong-three", channel));
+        rig.Clock.Advance(TimeSpan.FromSeconds(90));
+        Assert.Equal("1 wait 4 min", await Run(true, Password, channel));
     }
 }
