@@ -21,7 +21,7 @@ public class BandwidthTests
     public void A_limit_applies_the_qos_policy_in_bits_per_second_and_out_of_range_or_release_removes_it()
     {
         var powershell = new PowerShell();
-        var rig = new Rig(limiter: new QosBandwidthLimiter(powershell));
+        using var rig = new Rig(limiter: new QosBandwidthLimiter(powershell));
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
 
@@ -44,7 +44,7 @@ public class BandwidthTests
     public void A_failed_script_makes_the_pass_report_failed_and_the_next_pass_tries_again()
     {
         var powershell = new PowerShell { Succeeds = false };
-        var rig = new Rig(limiter: new QosBandwidthLimiter(powershell));
+        using var rig = new Rig(limiter: new QosBandwidthLimiter(powershell));
         rig.Runtime.Start();
 
         rig.Runtime.OnState(Rig.State(1, "locked", rig.Clock.WallNow, ",\"speedLimitKbps\":1000"));

@@ -65,7 +65,7 @@ public class BillingTests
     [Fact]
     public void A_session_view_from_the_server_reaches_the_strips_source_and_an_older_seq_is_ignored()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         var seen = new List<string>();
         rig.Runtime.SessionViewChanged += view => seen.Add(view.Kind);
         SessionViewMessage Message(long seq, string kind) => ProtocolParser.ParseSession($$$"""

@@ -11,7 +11,11 @@ public class ConfigTests
         if (json is not null) File.WriteAllText(Path.Combine(folder, "config.json"), json);
         Environment.SetEnvironmentVariable("QUARIRO_API_URL", environment);
         try { return AgentConfig.TryLoad(folder); }
-        finally { Environment.SetEnvironmentVariable("QUARIRO_API_URL", null); }
+        finally
+        {
+            Environment.SetEnvironmentVariable("QUARIRO_API_URL", null);
+            Directory.Delete(folder, recursive: true);
+        }
     }
 
     [Fact]

@@ -20,7 +20,7 @@ public class EmergencyTests
     [Fact]
     public void A_typed_code_opens_a_window_that_unlocks_the_pc_and_is_reported_once_and_not_taken_again()
     {
-        var rig = Locked();
+        using var rig = Locked();
 
         Assert.Equal(EmergencyResult.Opened, rig.Emergency.TryCode("1234-5678 9012 34").Result);
         rig.Runtime.Tick();
@@ -42,7 +42,7 @@ public class EmergencyTests
     [Fact]
     public void Three_misses_lock_entry_out_for_five_minutes_across_a_new_lockout_over_the_same_file()
     {
-        var rig = Locked();
+        using var rig = Locked();
 
         Assert.Equal(EmergencyResult.Wrong, rig.Emergency.TryCode("00000000000000").Result);
         Assert.Equal(EmergencyResult.BadFormat, rig.Emergency.TryCode("123").Result);

@@ -67,7 +67,7 @@ public sealed class RecordingCountdown : IShutdownCountdown
 /// The core as AgentWorker joins it, less the Windows edge: controllers sharing one EntryLockout
 /// on file stores, IpcOverlay under WindowsAdapter, the shutdown coordinator, the state cache.
 /// </summary>
-public sealed class Rig
+public sealed class Rig : IDisposable
 {
     public readonly string Folder;
     public readonly ManualClock Clock;
@@ -114,6 +114,8 @@ public sealed class Rig
     }
 
     public RecordingOutbox Recorded => (RecordingOutbox)Outbox;
+
+    public void Dispose() => Directory.Delete(Folder, recursive: true);
 
     /// <summary>A state message as the server sends it, through the protocol parser.</summary>
     public static StateMessage State(long seq, string mode, DateTimeOffset serverNow, string extra = "") =>

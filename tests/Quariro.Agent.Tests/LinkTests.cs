@@ -17,7 +17,7 @@ public class LinkTests
         var credentials = new InMemoryCredentialStore();
         credentials.SetToken("token-link");
         var transport = new SocketIoTransport(server.BaseUrl, allowInsecureDevelopment: true);
-        var rig = new Rig(outbox: new TransportOutbox(transport), credentials: credentials);
+        using var rig = new Rig(outbox: new TransportOutbox(transport), credentials: credentials);
         var host = new AgentHost(rig.Runtime, transport, credentials, new AgentHostOptions { AgentVersion = "1.2.3" });
         using var stop = new CancellationTokenSource();
         var run = host.RunAsync(stop.Token);
@@ -62,7 +62,7 @@ public class LinkTests
         var credentials = new InMemoryCredentialStore();
         credentials.SetToken("token-revoked");
         var transport = new SocketIoTransport(server.BaseUrl, allowInsecureDevelopment: true);
-        var rig = new Rig(outbox: new TransportOutbox(transport), credentials: credentials);
+        using var rig = new Rig(outbox: new TransportOutbox(transport), credentials: credentials);
         var run = new AgentHost(rig.Runtime, transport, credentials).RunAsync(CancellationToken.None);
         server.Event("hello");
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);

@@ -91,7 +91,7 @@ public class OverlayPipeTests
         Assert.Equal(("PC-7", 1, "EGP"), (view!.Devices[0].Name, view.Items.Count, view.Currency));
         Assert.Equal([true, false], online);
 
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Emergency.OnHashes(0, [Rig.Hash("12345678901234")]);
         rig.Stop.OnPassword(new StopPasswordMessage(1, Rig.StopHash("owner-pass"), null!));
         async Task Answer()

@@ -6,7 +6,7 @@ using Quariro.Agent.Windows;
 namespace Quariro.Agent.Tests;
 
 /// <summary>The account policies and the doctor, over an in-memory registry at the OS edge.</summary>
-public class PolicyTests
+public class PolicyTests : IDisposable
 {
     private const string Sid = "S-1-5-21-1-1001";
     private const string Explorer = @"Software\Microsoft\Windows\CurrentVersion\Policies\Explorer";
@@ -35,11 +35,15 @@ public class PolicyTests
         public string Edition() => "Pro";
     }
 
-    private static (MemoryRegistry Registry, string Journal) Machine()
+    private readonly string _folder = Directory.CreateTempSubdirectory("quariro-").FullName;
+
+    public void Dispose() => Directory.Delete(_folder, recursive: true);
+
+    private (MemoryRegistry Registry, string Journal) Machine()
     {
         var registry = new MemoryRegistry();
         registry.WriteDword(Sid, Explorer, "NoRun", 0);
-        return (registry, Path.Combine(Directory.CreateTempSubdirectory("quariro-").FullName, "policy-journal.json"));
+        return (registry, Path.Combine(_folder, "policy-journal.json"));
     }
 
     [Fact]
@@ -106,7 +110,7 @@ public class PolicyTests
         var applier = new PolicyApplier(registry, new Accounts(), new FilePolicyJournal(journal));
         applier.Apply(Sid);
         var keeper = new PolicyKeeper(applier, () => Sid);
-        var rig = new Rig(keeper: keeper);
+        using var rig = new Rig(keeper: keeper);
         rig.Runtime.Start();
         rig.Runtime.OnState(Rig.State(1, "locked", rig.Clock.WallNow));
         rig.Runtime.OnStopPassword(ProtocolParser.ParseStopPassword($"{{\"version\":1,\"deviceHash\":\"{Rig.StopHash("owner-pass")}\"}}")!);

@@ -17,7 +17,7 @@ public class ShutdownTests
     [Fact]
     public void A_shutdown_is_accepted_counts_down_in_a_running_session_and_an_unlock_cancels_it()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
         rig.Runtime.OnState(Rig.State(1, "unlocked", now));
@@ -34,7 +34,7 @@ public class ShutdownTests
     [Fact]
     public async Task A_countdown_that_runs_out_starts_the_normal_shutdown_and_a_forced_one_skips_it()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
         rig.Runtime.OnState(Rig.State(1, "unlocked", now));
@@ -53,7 +53,7 @@ public class ShutdownTests
     [Fact]
     public void A_repeated_id_is_duplicate_another_name_rejected_and_an_old_command_expired()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
         rig.Runtime.OnState(Rig.State(1, "locked", now));

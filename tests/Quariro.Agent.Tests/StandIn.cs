@@ -32,7 +32,15 @@ public sealed class StandIn : IDisposable
             if (e.Data is { Length: > 0 } line) lock (_lines) _lines.Add(JsonNode.Parse(line)!);
         };
         _process.BeginOutputReadLine();
-        Port = (int)WaitFor(line => line["listening"] is not null)["listening"]!;
+        try
+        {
+            Port = (int)WaitFor(line => line["listening"] is not null)["listening"]!;
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
     }
 
     /// <summary>One operator line, answered by the stand-in's "done" before this returns.</summary>

@@ -12,7 +12,7 @@ public class StateTests
     [Fact]
     public void Locked_unlocked_and_released_reach_the_overlay_and_are_acked_applied()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
 
@@ -31,7 +31,7 @@ public class StateTests
     [Fact]
     public void A_repeated_or_older_seq_is_stale_and_an_unknown_mode_is_rejected_without_touching_the_screen()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
         rig.Runtime.OnState(Rig.State(5, "unlocked", now));
@@ -48,7 +48,7 @@ public class StateTests
     [Fact]
     public void An_unlocked_state_with_lockAt_warns_once_at_warnAt_then_locks_with_time_up_lock()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         var now = rig.Clock.WallNow;
         rig.Runtime.OnState(Rig.State(1, "unlocked", now,
@@ -78,7 +78,7 @@ public class StateTests
     [Fact]
     public void An_unlinked_pc_stays_released_across_ticks_until_a_token_is_stored_and_an_unreadable_link_locks()
     {
-        var unlinked = new Rig(credentials: new InMemoryCredentialStore());
+        using var unlinked = new Rig(credentials: new InMemoryCredentialStore());
         unlinked.Runtime.Start();
         unlinked.Clock.Advance(TimeSpan.FromSeconds(1));
         unlinked.Runtime.Tick();
@@ -89,7 +89,7 @@ public class StateTests
         unlinked.Runtime.Tick();
         Assert.Equal(IpcType.Show, unlinked.Ipc.Last!.Type);
 
-        var unreadable = new Rig(credentials: new InMemoryCredentialStore { LinkUnreadable = true });
+        using var unreadable = new Rig(credentials: new InMemoryCredentialStore { LinkUnreadable = true });
         unreadable.Runtime.Start();
         unreadable.Runtime.Tick();
         Assert.Equal(IpcType.Show, Assert.Single(unreadable.Ipc.Sent).Type);
@@ -98,7 +98,7 @@ public class StateTests
     [Fact]
     public void A_restart_over_the_same_state_file_restores_the_picture()
     {
-        var first = new Rig();
+        using var first = new Rig();
         first.Runtime.Start();
         first.Runtime.OnState(Rig.State(1, "unlocked", first.Clock.WallNow));
 
@@ -111,7 +111,7 @@ public class StateTests
     [Fact]
     public void A_wall_clock_set_back_past_the_tolerance_sends_tamper_and_locks()
     {
-        var rig = new Rig();
+        using var rig = new Rig();
         rig.Runtime.Start();
         rig.Runtime.OnState(Rig.State(1, "unlocked", rig.Clock.WallNow));
         rig.Runtime.Tick();

@@ -23,7 +23,7 @@ public class StopTests
     [Fact]
     public void A_pause_unlocks_for_its_minutes_and_each_edge_is_reported()
     {
-        var rig = Locked();
+        using var rig = Locked();
 
         Assert.Equal(StopOutcome.Opened, rig.Stop.TryStop(Password, StopMode.Pause, 30).Outcome);
         rig.Runtime.Tick();
@@ -42,7 +42,7 @@ public class StopTests
     [Fact]
     public void A_full_stop_releases_the_pc_until_the_password_or_the_server_resumes_and_acks_drop_the_reports()
     {
-        var rig = Locked();
+        using var rig = Locked();
 
         Assert.Equal(StopOutcome.Opened, rig.Stop.TryStop(Password, StopMode.Full, null).Outcome);
         rig.Runtime.Tick();
@@ -71,7 +71,7 @@ public class StopTests
     [Fact]
     public void A_wrong_password_counts_towards_the_lockout_the_emergency_codes_share()
     {
-        var rig = Locked();
+        using var rig = Locked();
 
         Assert.Equal(StopOutcome.Wrong, rig.Stop.TryStop("not-the-one", StopMode.Pause, 30).Outcome);
         Assert.Equal(StopOutcome.BadFormat, rig.Stop.TryStop(Password, StopMode.Pause, 45).Outcome);
@@ -96,7 +96,7 @@ public class StopTests
     [Fact]
     public async Task The_admin_console_prints_done_wrong_wait_and_unavailable_with_their_exit_codes()
     {
-        var rig = Locked();
+        using var rig = Locked();
         rig.Stop.TryStop(Password, StopMode.Full, null);
         var channel = new ControllerChannel(rig.Stop);
 

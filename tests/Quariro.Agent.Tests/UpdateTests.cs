@@ -86,7 +86,7 @@ public class UpdateTests
         var credentials = new InMemoryCredentialStore();
         credentials.SetToken("token-update");
         var source = new HttpManifestSource(new HttpClient { BaseAddress = server.BaseUrl }, credentials, "1.5.0");
-        var rig = LockedRig();
+        using var rig = LockedRig();
         var machine = new Machine(healthy: true);
         var state = Path.Combine(rig.Folder, "update.json");
 
@@ -104,7 +104,7 @@ public class UpdateTests
     {
         var manifest = Manifest();
         var source = new Source(new RawManifest(manifest, [Sign(manifest)]));
-        var rig = LockedRig();
+        using var rig = LockedRig();
         var machine = new Machine(healthy: false);
         var state = Path.Combine(rig.Folder, "update.json");
 
