@@ -35,7 +35,8 @@ public sealed class WindowsRegistryFacade : IRegistryFacade
         using var key = Registry.Users.OpenSubKey(
             sid + @"\" + subKey,
             RegistryKeyPermissionCheck.ReadWriteSubTree,
-            RegistryRights.ReadPermissions | RegistryRights.ChangePermissions | RegistryRights.TakeOwnership);
+            RegistryRights.ReadPermissions | RegistryRights.ChangePermissions
+                | RegistryRights.TakeOwnership);
         // A key that does not exist is left alone, so nothing is locked for it.
         if (key is null) return;
 

@@ -14,11 +14,13 @@ internal sealed class IpcCountdown : IShutdownCountdown
     public void Show(TimeSpan duration)
     {
         // Fractions are truncated, so 59.9 s is sent as 59.
-        _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: (int)duration.TotalSeconds, Code: "shutdown"));
+        _server.Send(new IpcMessage(
+            IpcType.Warn, SecondsLeft: (int)duration.TotalSeconds, Code: "shutdown"));
     }
 
     /// <summary>
     /// Zero seconds on the same shutdown warning tells the guard to close the countdown.
     /// </summary>
-    public void Close() => _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: 0, Code: "shutdown"));
+    public void Close() =>
+        _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: 0, Code: "shutdown"));
 }

@@ -9,7 +9,10 @@ public interface IEmergencyGateway
     Task<EmergencyAttempt> TryAsync(string digits);
 }
 
-/// <summary>The call to unblock and restore from the panel: passes a stop request on and reports whether it was accepted.</summary>
+/// <summary>
+/// The call to unblock and restore from the panel: passes a stop request on and reports whether it
+/// was accepted.
+/// </summary>
 public interface IStopGateway
 {
     /// <summary>Sends the stop request and returns the agent's result.</summary>

@@ -26,8 +26,10 @@ internal static class Visuals
         return image;
     });
 
-    /// <summary>Runs the action on the object and hands the object back, so an element can be
-    /// adjusted where it is built.</summary>
+    /// <summary>
+    /// Runs the action on the object and hands the object back, so an element can be adjusted
+    /// where it is built.
+    /// </summary>
     public static T Also<T>(this T self, Action<T> action)
     {
         action(self);
