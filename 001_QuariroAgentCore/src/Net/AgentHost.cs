@@ -234,13 +234,17 @@ public sealed class AgentHost
 
     private async Task PumpAsync(CancellationToken cancellation)
     {
-        while (!cancellation.IsCancellationRequested)
+        while (true)
         {
             // Everything queued first, so a late tick sees the newest state.
             while (_inbox.Reader.TryRead(out var work))
             {
                 Guarded("event", work);
             }
+
+            // Checked after the drain, so what was queued before the loops ended still runs, in
+            // order, and a revoke that closed the connection always reaches the runtime.
+            if (cancellation.IsCancellationRequested) break;
 
             // The tick runs on every pass, whether the worker woke for work or on the timer.
             Guarded("tick", _runtime.Tick);
@@ -265,15 +269,8 @@ public sealed class AgentHost
             catch (OperationCanceledException)
             {
                 // Either the delay elapsed, which is the next tick, or the
-                // host is stopping, which the loop condition sees next.
+                // host is stopping, which the check after the next drain sees.
             }
-        }
-
-        // What was queued before the loops ended still runs, in order, so a revoke that closed
-        // the connection always reaches the runtime.
-        while (_inbox.Reader.TryRead(out var work))
-        {
-            Guarded("event", work);
         }
     }
 
