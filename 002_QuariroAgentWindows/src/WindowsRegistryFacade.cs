@@ -1,5 +1,7 @@
 namespace Quariro.Agent.Windows;
 
+using System.Diagnostics;
+using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using Microsoft.Win32;
@@ -40,6 +42,7 @@ public sealed class WindowsRegistryFacade : IRegistryFacade
         // A key that does not exist is left alone, so nothing is locked for it.
         if (key is null) return;
 
+        EnableRestorePrivilege();
         var acl = key.GetAccessControl();
         acl.SetOwner(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null));
         var user = new SecurityIdentifier(sid);
@@ -69,4 +72,52 @@ public sealed class WindowsRegistryFacade : IRegistryFacade
         acl.RemoveAccessRuleAll(new RegistryAccessRule(new SecurityIdentifier(sid), RegistryRights.SetValue, AccessControlType.Deny));
         key.SetAccessControl(acl);
     }
+
+    /// Only a SID in the process's own token may be made owner unless SeRestorePrivilege is
+    /// enabled. An elevated console holds it disabled; LocalSystem sets itself and needs none.
+    /// Where the token lacks it, nothing changes and SetAccessControl reports the refusal.
+    private static void EnableRestorePrivilege()
+    {
+        if (!OpenProcessToken(Process.GetCurrentProcess().Handle, TokenAdjustPrivileges | TokenQuery, out var token))
+            return;
+        try
+        {
+            var privileges = new TokenPrivileges { PrivilegeCount = 1, Attributes = SePrivilegeEnabled };
+            if (LookupPrivilegeValue(null, "SeRestorePrivilege", out privileges.Luid))
+                AdjustTokenPrivileges(token, false, ref privileges, 0, IntPtr.Zero, IntPtr.Zero);
+        }
+        finally
+        {
+            CloseHandle(token);
+        }
+    }
+
+    /// TOKEN_ADJUST_PRIVILEGES and TOKEN_QUERY, the token access rights.
+    private const uint TokenAdjustPrivileges = 0x0020, TokenQuery = 0x0008;
+
+    /// SE_PRIVILEGE_ENABLED in LUID_AND_ATTRIBUTES.
+    private const uint SePrivilegeEnabled = 0x00000002;
+
+    /// TOKEN_PRIVILEGES with one LUID_AND_ATTRIBUTES; Pack = 4 keeps the LUID at offset 4.
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    private struct TokenPrivileges
+    {
+        public uint PrivilegeCount;
+        public long Luid;
+        public uint Attributes;
+    }
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool OpenProcessToken(IntPtr process, uint access, out IntPtr token);
+
+    [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
+    private static extern bool LookupPrivilegeValue(string? system, string name, out long luid);
+
+    [DllImport("advapi32.dll", SetLastError = true)]
+    private static extern bool AdjustTokenPrivileges(
+        IntPtr token, bool disableAll, ref TokenPrivileges state, int length,
+        IntPtr previous, IntPtr returnLength);
+
+    [DllImport("kernel32.dll", SetLastError = true)]
+    private static extern bool CloseHandle(IntPtr handle);
 }
