@@ -10,8 +10,10 @@ public class BandwidthTests
     {
         public readonly List<string> Scripts = new();
         public bool Succeeds = true;
+        public bool Throws;
         public bool Run(string script)
         {
+            if (Throws) throw new System.ComponentModel.Win32Exception();
             Scripts.Add(script);
             return Succeeds || script == QosBandwidthLimiter.RemoveScript;
         }
@@ -53,5 +55,21 @@ public class BandwidthTests
         powershell.Succeeds = true;
         rig.Runtime.Tick();
         Assert.Contains("-ThrottleRateActionBitsPerSecond 1000000 ", powershell.Scripts.Last());
+    }
+
+    [Fact]
+    public void A_revoke_whose_release_failed_is_released_on_the_next_tick()
+    {
+        var powershell = new PowerShell { Throws = true };
+        using var rig = new Rig(limiter: new QosBandwidthLimiter(powershell));
+        rig.Runtime.Start();
+
+        rig.Runtime.OnRevoked();
+        Assert.Empty(powershell.Scripts);
+
+        powershell.Throws = false;
+        rig.Runtime.Tick();
+        Assert.Equal([QosBandwidthLimiter.RemoveScript], powershell.Scripts);
+        Assert.Equal(Core.Planning.PlannedAction.Release, rig.Runtime.CurrentAction);
     }
 }

@@ -13,7 +13,7 @@ public class EmergencyTests
         rig.Runtime.Start();
         rig.Runtime.OnState(Rig.State(1, "locked", rig.Clock.WallNow));
         rig.Runtime.OnEmergencyHashes(ProtocolParser.ParseEmergencyHashes(
-            $"{{\"fromIndex\":100,\"hashes\":[\"{Rig.Hash("12345678901234")}\",\"{Rig.Hash("55556666777788")}\"]}}")!);
+            $"{{\"fromIndex\":100,\"hashes\":[\"{Rig.Hash("12345678901234")}\",\"scrypt$bad\",\"{Rig.Hash("55556666777788")}\"]}}")!);
         return rig;
     }
 
@@ -37,6 +37,10 @@ public class EmergencyTests
         rig.Clock.Advance(TimeSpan.FromSeconds(2));
         rig.Runtime.Tick();
         Assert.Equal(IpcType.Show, rig.Ipc.Last!.Type);
+
+        // The malformed entry at 101 keeps its place, so the code after it is reported as 102.
+        Assert.Equal(EmergencyResult.Opened, rig.Emergency.TryCode("55556666777788").Result);
+        Assert.Equal(102, rig.Recorded.Of<EmergencyUsedMessage>().Last().Index);
     }
 
     [Fact]

@@ -69,8 +69,9 @@ public sealed class EmergencyController : IOpenWindow
     {
         lock (_gate)
         {
-            // entries that are not a well-formed hash are dropped
-            var valid = hashes.Where(h => EmergencyHash.Parse(h) is not null).ToList();
+            // entries that are not a well-formed hash are blanked in place, so the ones after them
+            // keep their index
+            var valid = hashes.Select(h => EmergencyHash.Parse(h) is not null ? h : "").ToList();
             // Code n sits at Hashes[n - fromIndex]; spent and pending marks at or above fromIndex
             // survive, so an index already used stays spent if it is sent again.
             _data = _data with { FromIndex = fromIndex, Hashes = valid, ConsumedIndexes = _data.ConsumedIndexes.Where(i => i >= fromIndex).ToList(), PendingUsed = _data.PendingUsed.Where(i => i >= fromIndex).ToList() };
@@ -149,12 +150,15 @@ public sealed class EmergencyController : IOpenWindow
     private EmergencyAttempt Open(long index)
     {
         // A new window replaces any open one and runs its full length from now.
-        _window = AnchoredTimer.Start(_clock, _options.Window);
+        var window = AnchoredTimer.Start(_clock, _options.Window);
+        // The code is saved as spent before anything opens or is reported, so a restart cannot
+        // accept it again, and a failed save opens nothing; PendingUsed keeps it so
+        // ReportPendingUsed can send it again.
+        var data = _data with { ConsumedIndexes = _data.ConsumedIndexes.Append(index).ToList(), PendingUsed = _data.PendingUsed.Append(index).ToList(), FailedAttempts = 0, LockoutStartWall = null, WindowStartWall = window.StartWall };
+        if (!_store.Save(data)) return new EmergencyAttempt(EmergencyResult.NotAvailable);
+        _window = window;
+        _data = data;
         _lockout.RegisterSuccess();
-        // The code is saved as spent before it is reported, so a restart cannot accept it again;
-        // PendingUsed keeps it so ReportPendingUsed can send it again.
-        _data = _data with { ConsumedIndexes = _data.ConsumedIndexes.Append(index).ToList(), PendingUsed = _data.PendingUsed.Append(index).ToList(), FailedAttempts = 0, LockoutStartWall = null, WindowStartWall = _window.StartWall };
-        Persist();
         _outbox.SendEmergencyUsed(new EmergencyUsedMessage(index));
         _outbox.SendEvent(new AgentEventMessage("emergency-used"));
         return new EmergencyAttempt(EmergencyResult.Opened);

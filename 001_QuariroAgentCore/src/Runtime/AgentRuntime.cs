@@ -318,7 +318,12 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
     /// <summary>Runs on every tick; cheap when nothing has changed.</summary>
     public void Tick()
     {
-        if (IsRevoked) return;
+        // A revoked machine only retries the release, in case OnRevoked's attempt failed.
+        if (IsRevoked)
+        {
+            TryApply(PlannedAction.Release);
+            return;
+        }
 
         // Start's release holds while nothing is linked; a stored token or an unreadable link
         // reconciles as before.
