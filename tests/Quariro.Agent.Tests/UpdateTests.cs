@@ -45,13 +45,14 @@ public class UpdateTests
         public void Discard(StagedPackage package) => Discarded++;
     }
 
-    private sealed class Machine(bool healthy) : IInstaller, IHealthProbe, IAuthenticodeVerifier, IUpdateWindow, ISessionLocker
+    private sealed class Machine(bool healthy, bool confirms = true) : IInstaller, IHealthProbe, IAuthenticodeVerifier, IUpdateWindow, ISessionLocker
     {
         public readonly List<string> Steps = new();
         public bool IsOpen => false;
         public bool IsSignedByPinnedPublisher(string path) => true;
         public Task<bool> WaitHealthyAsync(TimeSpan limit, CancellationToken cancellation) => Task.FromResult(healthy);
-        public Task<bool> WaitOverlayLockedAsync(TimeSpan limit, CancellationToken cancellation) => Task.FromResult(true);
+        public Task<bool> WaitOverlayLockedAsync(TimeSpan limit, CancellationToken cancellation) =>
+            cancellation.IsCancellationRequested ? Task.FromCanceled<bool>(cancellation) : Task.FromResult(true);
         public void KeepCurrentVersion() => Steps.Add("keep");
         public void StopOverlay() => Steps.Add("stop");
         public void Install(string packagePath) => Steps.Add("install " + packagePath);
@@ -59,7 +60,7 @@ public class UpdateTests
         public void Rollback() => Steps.Add("rollback");
         public void CommitNewVersion() => Steps.Add("commit");
         public bool Lock() { Steps.Add("lock"); return true; }
-        public bool Confirm() => true;
+        public bool Confirm() => confirms;
         public void Release() => Steps.Add("release");
         public void SignOut() { }
     }
@@ -118,6 +119,48 @@ public class UpdateTests
         var fetches = source.Fetches;
         Assert.Equal(UpdateOutcome.NotNow, (await Orchestrator(source, machine, state, rig).TryUpdateAsync(CancellationToken.None)).Outcome);
         Assert.Equal(fetches, source.Fetches);
+    }
+
+    [Fact]
+    public async Task An_unconfirmed_lock_and_a_cancelled_pass_still_release_the_session()
+    {
+        var manifest = Manifest();
+        var source = new Source(new RawManifest(manifest, [Sign(manifest)]));
+        using var rig = LockedRig();
+        var unconfirmed = new Machine(healthy: true, confirms: false);
+
+        var state = Path.Combine(rig.Folder, "update.json");
+
+        Assert.Equal(UpdateOutcome.LockFailed, (await Orchestrator(source, unconfirmed, state, rig).TryUpdateAsync(CancellationToken.None)).Outcome);
+        Assert.Equal(["lock", "release"], unconfirmed.Steps);
+
+        var cancelled = new Machine(healthy: true);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            Orchestrator(source, cancelled, state, rig).TryUpdateAsync(new CancellationToken(true)));
+        Assert.Equal("release", cancelled.Steps.Last());
+    }
+
+    [Fact]
+    public async Task A_manifest_body_cut_short_by_the_server_is_no_manifest()
+    {
+        using var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        var serve = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            using var reader = new StreamReader(client.GetStream(), leaveOpen: true);
+            while (await reader.ReadLineAsync() is { Length: > 0 }) { }
+            await client.GetStream().WriteAsync("HTTP/1.1 200 OK\r\nX-Manifest-Signatures: W10=\r\nContent-Length: 100\r\n\r\n{\"seq"u8.ToArray());
+        });
+        var credentials = new InMemoryCredentialStore();
+        credentials.SetToken("token-update");
+        var source = new HttpManifestSource(
+            new HttpClient { BaseAddress = new($"http://127.0.0.1:{((System.Net.IPEndPoint)listener.LocalEndpoint).Port}/") }, credentials, "1.5.0");
+
+        var fetched = source.FetchAsync(CancellationToken.None);
+        await serve;
+
+        Assert.Null(await fetched);
     }
 
     [Fact]

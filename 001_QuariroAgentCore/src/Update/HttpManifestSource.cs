@@ -50,7 +50,7 @@ public sealed class HttpManifestSource : IManifestSource
             var signatures = payload is null ? null : ParseSignatures(header);
             return signatures is null ? null : new RawManifest(payload!, signatures);
         }
-        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or FormatException or JsonException)
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException or IOException or FormatException or JsonException)
         {
             return null;
         }

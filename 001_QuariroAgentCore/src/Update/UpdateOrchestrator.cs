@@ -99,9 +99,12 @@ public sealed class UpdateOrchestrator
             _packages.Discard(package);
             return new UpdateResult(UpdateOutcome.NotNow);
         }
-        // Both steps must succeed. When Lock fails, Confirm is never called.
-        if (!_locker.Lock() || !_locker.Confirm())
+        // Both steps must succeed. When Lock fails, Confirm is never called; a lock that took but
+        // is not confirmed is released.
+        var locked = _locker.Lock();
+        if (!locked || !_locker.Confirm())
         {
+            if (locked) _locker.Release();
             _packages.Discard(package);
             return new UpdateResult(UpdateOutcome.LockFailed);
         }
@@ -113,10 +116,17 @@ public sealed class UpdateOrchestrator
         }
         finally
         {
-            // The overlay is given time to show the lock again before the session lock ends.
-            await _health.WaitOverlayLockedAsync(OverlayLimit, cancellation);
-            _locker.Release();
-            _packages.Discard(package);
+            // The overlay is given time to show the lock again before the session lock ends; a
+            // cancelled or failed wait still ends it.
+            try
+            {
+                await _health.WaitOverlayLockedAsync(OverlayLimit, cancellation);
+            }
+            finally
+            {
+                _locker.Release();
+                _packages.Discard(package);
+            }
         }
     }
 
@@ -165,7 +175,12 @@ public sealed class UpdateOrchestrator
             // The overlay was stopped for the install, so it is restarted after the restore.
             _installer.StartOverlay();
         }
-        catch (Exception) { /* Rollback itself failed; the previous-version files remain. */ }
+        catch (Exception)
+        {
+            // Rollback itself failed; the previous-version files remain, but were not restored.
+            ReportFailureOnce(sequence);
+            return new UpdateResult(UpdateOutcome.Failed);
+        }
 
         ReportFailureOnce(sequence);
         return new UpdateResult(UpdateOutcome.RolledBack);
