@@ -16,6 +16,11 @@ public sealed class PolicyKeeper
     private readonly Func<string?> _activeSid;
     private volatile bool _suspended, _applyNext;
     /// <summary>
+    /// Suspend and Tick run on different threads; the gate keeps a Tick already past its check from
+    /// writing the policies again after Suspend gave them back.
+    /// </summary>
+    private readonly object _gate = new();
+    /// <summary>
     /// Half of long.MinValue lets the first Tick pass the one-minute test without the subtraction
     /// overflowing.
     /// </summary>
@@ -27,8 +32,11 @@ public sealed class PolicyKeeper
 
     public void Suspend()
     {
-        _suspended = true;
-        if (_activeSid() is {} sid) _applier.Restore(sid);
+        lock (_gate)
+        {
+            _suspended = true;
+            if (_activeSid() is {} sid) _applier.Restore(sid);
+        }
     }
 
     /// <summary>
@@ -39,16 +47,19 @@ public sealed class PolicyKeeper
 
     public void Tick(IAgentClock clock, Action reportTamper)
     {
-        if (_suspended || clock.MonotonicMs - _last < Every.TotalMilliseconds) return;
-        _last = clock.MonotonicMs;
-        if (_activeSid() is not {} sid) return;
-        try
+        lock (_gate)
         {
-            // _applyNext is cleared only after Apply succeeds, so a refused Apply is tried again
-            // on the next minute.
-            if (_applyNext) { _applier.Apply(sid); _applyNext = false; }
-            else if (_applier.Reapply(sid).Count > 0) reportTamper();
+            if (_suspended || clock.MonotonicMs - _last < Every.TotalMilliseconds) return;
+            _last = clock.MonotonicMs;
+            if (_activeSid() is not {} sid) return;
+            try
+            {
+                // _applyNext is cleared only after Apply succeeds, so a refused Apply is tried again
+                // on the next minute.
+                if (_applyNext) { _applier.Apply(sid); _applyNext = false; }
+                else if (_applier.Reapply(sid).Count > 0) reportTamper();
+            }
+            catch (AdministratorRefusedException) { }   //IMPORTANT: never write policy for an administrator account
         }
-        catch (AdministratorRefusedException) { }   //IMPORTANT: never write policy for an administrator account
     }
 }

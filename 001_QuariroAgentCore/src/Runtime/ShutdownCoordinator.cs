@@ -44,7 +44,7 @@ public sealed class ShutdownCoordinator
         lock (_gate)
         {
             if (_pending is not null)                                // a countdown is already running: refuse, don't stack
-            { pending.Cancel.Dispose(); return; }
+            { pending.Cancel.Dispose(); _outbox.SendCommandAck(new CommandAckMessage(commandId, "rejected")); return; }
             _pending = pending;
         }
 
