@@ -24,9 +24,12 @@ public sealed class PowerShellRunner : IPowerShellRunner
             return false;
         }
 
-        // A command still running after 30 seconds counts as failed, because HasExited is then
-        // false.
-        process.WaitForExit(30_000);
+        // A command still running after 30 seconds is killed and counts as failed.
+        if (!process.WaitForExit(30_000))
+        {
+            process.Kill(entireProcessTree: true);
+            return false;
+        }
         return process.HasExited && process.ExitCode == 0;
     }
 }

@@ -27,7 +27,7 @@ public sealed class AdminPipeClient : IResumeChannel
 
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
         // This allows for the service's password check, which may be slow, after the request is
-        // sent.
+        // sent; a service still silent then is reported as unavailable too.
         limit.CancelAfter(TimeSpan.FromSeconds(15));
 
         var header = new byte[4];
@@ -80,7 +80,7 @@ public static class ResumeCommand
         {
             attempt = await channel.ResumeAsync(password, cancellation);
         }
-        catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or TimeoutException or UnauthorizedAccessException or OperationCanceledException)
         {
             await output.WriteLineAsync("unavailable");
             return 2;

@@ -65,12 +65,12 @@ public sealed class SessionProcessLauncher : IOverlayLauncher
                 if (!CreateProcessAsUser(primary, null, commandLine, IntPtr.Zero, IntPtr.Zero,
                     false, CreateNoWindow, IntPtr.Zero, null, ref startup, out var info))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
-                // Both handles are closed at once; the process is tracked again by id through
-                // Process.GetProcessById.
+                // The process is tracked again by id through Process.GetProcessById; its handle is
+                // closed only after that, so the id cannot pass to another process in between.
                 CloseHandle(info.hThread);
-                CloseHandle(info.hProcess);
                 LaunchedProcessId = info.dwProcessId;
-                return new WatchedProcess(info.dwProcessId);
+                try { return new WatchedProcess(info.dwProcessId); }
+                finally { CloseHandle(info.hProcess); }
             }
             finally
             {

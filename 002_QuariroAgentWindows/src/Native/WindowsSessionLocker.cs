@@ -32,10 +32,16 @@ public sealed class WindowsSessionLocker : ISessionLocker
     [DllImport("kernel32.dll")]
     private static extern uint WTSGetActiveConsoleSessionId();
 
+    /// <summary>
+    /// The session Lock disconnected. Confirm asks about it, because once it is disconnected the
+    /// console gets a session of its own.
+    /// </summary>
+    private uint _disconnected = 0xFFFFFFFF;
+
     /// <summary>Disconnects the active console session.</summary>
     public bool Lock()
     {
-        var session = WTSGetActiveConsoleSessionId();
+        var session = _disconnected = WTSGetActiveConsoleSessionId();
         // With wait false the call returns before the disconnect completes; Confirm checks the
         // outcome later.
         return session != 0xFFFFFFFF && WTSDisconnectSession(IntPtr.Zero, session, wait: false);
@@ -50,10 +56,10 @@ public sealed class WindowsSessionLocker : ISessionLocker
             WTSLogoffSession(IntPtr.Zero, session, wait: false);
     }
 
-    /// <summary>True once Windows itself reports the console session disconnected.</summary>
+    /// <summary>True once Windows itself reports the session that Lock disconnected as disconnected.</summary>
     public bool Confirm()
     {
-        var session = WTSGetActiveConsoleSessionId();
+        var session = _disconnected;
         if (session == 0xFFFFFFFF
             || !WTSQuerySessionInformation(IntPtr.Zero, session, WtsConnectState, out var buffer, out _))
             return false;

@@ -133,7 +133,12 @@ internal sealed class OverlayWindow : Window
         };
         // Maximized only after load, so it fills the monitor the window was placed on.
         Loaded += (_, _) => WindowState = WindowState.Maximized;
-        Deactivated += (_, _) => Reassert();
+        // Checked once the activation has settled: focus that went to another overlay (one per
+        // monitor) stays there, or the overlays would take it from each other without end.
+        Deactivated += (_, _) => Dispatcher.BeginInvoke(() =>
+        {
+            if (!Application.Current.Windows.OfType<OverlayWindow>().Any(w => w.IsActive)) Reassert();
+        });
         // Cancelled unless CloseForReal set the flag, so Alt+F4 and plain Close calls are refused.
         Closing += (_, e) => e.Cancel = !_closing;
         // The static event holds this window. It is dropped on Closed so closed overlays are not

@@ -169,7 +169,8 @@ public sealed class SessionStripHost : IDisposable
         if (_view is null) return;
 
         _card = new SessionCardWindow(_locale, openAbout: () => AboutRequested?.Invoke());
-        _card.Closed += (_, _) => _card = null;
+        // A left click or Escape closes the card by itself, so the strip is told here too.
+        _card.Closed += (_, _) => { _card = null; _strip?.SetCardOpen(false); };
         _card.Refresh(_view, Now);
         _card.Show();
         _strip?.SetCardOpen(true);

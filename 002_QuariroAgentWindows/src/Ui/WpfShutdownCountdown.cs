@@ -22,6 +22,8 @@ public sealed class WpfShutdownCountdown : IShutdownCountdown
     /// </summary>
     public void Show(TimeSpan duration) => _dispatcher.Invoke(() =>
     {
+        // An earlier countdown still on screen is closed, not left counting behind the new one.
+        _window?.Close();
         _window = new CountdownWindow(_locale(), duration);
         _window.Show();
     });
