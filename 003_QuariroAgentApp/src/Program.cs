@@ -112,10 +112,11 @@ public static partial class Program
             {
                 await client.RunAsync(CancellationToken.None);
             }
-            catch (Exception ex) when (ex is IOException or TimeoutException or OperationCanceledException)
+            catch (Exception)
             {
-                // The service closed the pipe: the stop or Restart grace ended. Wind down
-                // instead of committing a window that can no longer be closed.
+                // The service closed the pipe (the stop or Restart grace ended), or the session
+                // failed on anything else. Wind down instead of committing a window that can no
+                // longer be closed.
             }
             Action shutdown = () => app.Shutdown(1);
             // Shutdown has to run on the dispatcher thread, hence the Invoke.
@@ -203,9 +204,13 @@ public static partial class Program
         return 0;
     }
 
-    /// <summary>The overlay process's main module is ours; more than one means it is alive.</summary>
+    /// <summary>
+    /// The overlay process's main module is ours: another one, outside this process and outside
+    /// session 0 where the service runs, means it is alive.
+    /// </summary>
     private static bool OverlayRunning() =>
-        System.Diagnostics.Process.GetProcessesByName("quariro-agent").Length > 1;
+        System.Diagnostics.Process.GetProcessesByName("quariro-agent")
+            .Any(p => p.Id != Environment.ProcessId && p.SessionId != 0);
 
     /// <summary>
     /// Applies or restores the customer's registry policies. Never applies to an
