@@ -48,18 +48,18 @@ public static class DesiredStatePlanner
         {
             return new Plan(
                 PlannedAction.Release,
-                IsEmergencyConfirmRequired: false,
-                EmergencyCountdown: null,
-                GraceRemaining: null);
+                TimeUp: false,
+                LockIn: null,
+                WarnIn: null);
         }
 
         if (state.Mode == DesiredMode.Locked)
         {
             return new Plan(
                 PlannedAction.Lock,
-                IsEmergencyConfirmRequired: false,
-                EmergencyCountdown: null,
-                GraceRemaining: null);
+                TimeUp: false,
+                LockIn: null,
+                WarnIn: null);
         }
 
         if (state.Mode != DesiredMode.Unlocked)
@@ -67,9 +67,9 @@ public static class DesiredStatePlanner
             // Any mode this planner does not know: lock is the safe default.
             return new Plan(
                 PlannedAction.Lock,
-                IsEmergencyConfirmRequired: false,
-                EmergencyCountdown: null,
-                GraceRemaining: null);
+                TimeUp: false,
+                LockIn: null,
+                WarnIn: null);
         }
 
         // Server time is worked out only here, since no other mode depends on it.
@@ -79,32 +79,31 @@ public static class DesiredStatePlanner
         {
             return new Plan(
                 PlannedAction.Unlock,
-                IsEmergencyConfirmRequired: false,
-                EmergencyCountdown: null,
-                GraceRemaining: null);
+                TimeUp: false,
+                LockIn: null,
+                WarnIn: null);
         }
 
         // For example, with lockAt at 12:00:00 and serverNow at 11:58:30, the grace is 90 seconds.
         var grace = lockAt - serverNow;
 
-        // Exactly zero counts as expired: lock, require emergency confirmation, and report a zero
-        // countdown.
+        // Exactly zero counts as expired: lock, mark the time as up, and report a zero LockIn.
         if (grace <= TimeSpan.Zero)
         {
             return new Plan(
                 PlannedAction.Lock,
-                IsEmergencyConfirmRequired: true,
-                EmergencyCountdown: TimeSpan.Zero,
-                GraceRemaining: null);
+                TimeUp: true,
+                LockIn: TimeSpan.Zero,
+                WarnIn: null);
         }
 
-        // GraceRemaining is the time until WarnAt, floored at zero once WarnAt has passed. It is
+        // WarnIn is the time until WarnAt, floored at zero once WarnAt has passed. It is
         // null when the state has no WarnAt.
         return new Plan(
             PlannedAction.Unlock,
-            IsEmergencyConfirmRequired: false,
-            EmergencyCountdown: grace,
-            GraceRemaining: state.WarnAt is { } warnAt ? Max(warnAt - serverNow, TimeSpan.Zero) : null);
+            TimeUp: false,
+            LockIn: grace,
+            WarnIn: state.WarnAt is { } warnAt ? Max(warnAt - serverNow, TimeSpan.Zero) : null);
     }
 
     private static TimeSpan Max(TimeSpan a, TimeSpan b) => a > b ? a : b;

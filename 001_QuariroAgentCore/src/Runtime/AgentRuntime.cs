@@ -359,7 +359,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
         var plan = DesiredStatePlanner.Plan(_anchor, _clock.MonotonicMs, _clock.WallNow);
 
         // These are computed from server time, so they are already exact moments to act at.
-        foreach (var at in new[] { plan.EmergencyCountdown, _warned ? null : plan.GraceRemaining })
+        foreach (var at in new[] { plan.LockIn, _warned ? null : plan.WarnIn })
         {
             // Moments already passed are ignored, leaving the one-second poll.
             if (at is { } remaining && remaining > TimeSpan.Zero && remaining < delay)
@@ -396,7 +396,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
         var applied = TryApply(action);
 
         // Reported once, when an unlocked session is locked because its time is up.
-        if (applied && wasUnlocked && action == PlannedAction.Lock && plan is { IsEmergencyConfirmRequired: true })
+        if (applied && wasUnlocked && action == PlannedAction.Lock && plan is { TimeUp: true })
             _outbox.SendEvent(new AgentEventMessage("time-up-lock"));
 
         // The bandwidth limit is attempted on every pass, and a pass only succeeds when both hold.
@@ -407,7 +407,7 @@ public sealed class AgentRuntime : Quariro.Agent.Core.Update.IRuntimeView
 
         // The warning is a courtesy shown once per picture, never the reason the screen locks.
         if (withBandwidth && !_warned
-            && plan is { Action: PlannedAction.Unlock, GraceRemaining: { } warnIn, EmergencyCountdown: { } lockIn }
+            && plan is { Action: PlannedAction.Unlock, WarnIn: { } warnIn, LockIn: { } lockIn }
             && warnIn <= TimeSpan.Zero)
         {
             _warned = true;
