@@ -45,9 +45,9 @@ public sealed class EmergencyController : IOpenWindow
         _outbox = outbox;
         _options = options ?? new EmergencyOptions();
         _lockout = lockout ?? new EntryLockout(new InMemoryLockoutStore(), clock);
-        _data = store.Load().Item2;
-        //IMPORTANT: a window that was open when the state was saved is restored, bounded against the wall clock having
-        //           been moved
+        _data = store.Load().Data;
+        // A window that was open when the state was saved is restored, bounded against the wall clock having
+        // been moved.
         _window = _data.WindowStartWall is {} restored
             ? AnchoredTimer.RestoreBounded(clock, restored, _options.Window, ClockBackTolerance)
             : null;
@@ -245,7 +245,7 @@ public sealed record EmergencyHash(int N, int R, int P, byte[] Salt, byte[] Hash
             if (c == ' ' || c == '\u00A0' || c == '-') continue;
             int d = c >= '0' && c <= '9' ? c - '0'
                   : c >= 0x0660 && c <= 0x0669 ? c - 0x0660
-                  : c >= 0x06F0 && c <= 0x06F9 ? c - 0x06F0   //TERMINOLOGY: Arabic-Indic and Extended Arabic-Indic digits
+                  : c >= 0x06F0 && c <= 0x06F9 ? c - 0x06F0   // Arabic-Indic and Extended Arabic-Indic digits
                   : -1;
             // Any other character, or a fifteenth digit, ends the scan with null at once.
             if (d < 0 || digits.Length >= CodeDigits) return null;

@@ -59,7 +59,7 @@ public sealed class PolicyKeeper
                 if (_applyNext) { _applier.Apply(sid); _applyNext = false; }
                 else if (_applier.Reapply(sid).Count > 0) reportTamper();
             }
-            catch (AdministratorRefusedException) { }   //IMPORTANT: never write policy for an administrator account
+            catch (AdministratorRefusedException) { }   // never write policy for an administrator account
         }
     }
 }

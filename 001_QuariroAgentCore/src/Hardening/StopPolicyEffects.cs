@@ -20,7 +20,7 @@ public sealed class StopPolicyEffects : IStopEffects
 
     public void StopStarted(StopMode mode)
     {
-        //IMPORTANT: a leftover Shutdown Now timer is not allowed to power the computer off in the middle of a Stop Now
+        // A leftover Shutdown Now timer is not allowed to power the computer off in the middle of a Stop Now.
         _cancelShutdown();
         // Only a full stop gives the policies back; with no keeper, only the shutdown is
         // cancelled.
