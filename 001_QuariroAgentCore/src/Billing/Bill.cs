@@ -11,25 +11,25 @@ public static class Bill
 	/// </summary>
 	public static long Total(SessionView view, DateTimeOffset now)
 	{
-		long num = view.MoreItems?.TotalMinor ?? 0;
+		long total = view.MoreItems?.TotalMinor ?? 0;
 		foreach (var device in view.Devices)
 		{
-			num += LiveCharge.Device(device, now);
+			total += LiveCharge.Device(device, now);
 		}
 		foreach (var item in view.Items)
 		{
-			num += item.Quantity * item.UnitPriceMinor;
+			total += item.Quantity * item.UnitPriceMinor;
 		}
-		return num;
+		return total;
 	}
 
-	public static TimeSpan Elapsed(SessionViewDevice self, DateTimeOffset now)
+	public static TimeSpan Elapsed(SessionViewDevice device, DateTimeOffset now)
 	{
 		// A device still running is measured to now. A negative span is treated as zero.
-		TimeSpan timeSpan = (self.EndedAt ?? now) - self.StartedAt;
-		if (!(timeSpan < TimeSpan.Zero))
+		TimeSpan elapsed = (device.EndedAt ?? now) - device.StartedAt;
+		if (!(elapsed < TimeSpan.Zero))
 		{
-			return timeSpan;
+			return elapsed;
 		}
 		return TimeSpan.Zero;
 	}
@@ -37,12 +37,12 @@ public static class Bill
 	public static TimeSpan? Remaining(SessionView view, DateTimeOffset now)
 	{
 		// Open sessions, or a missing LockAt, give null. A past lock time gives zero.
-		DateTimeOffset? dateTimeOffset = ((view.Kind != "open") ? view.LockAt : null);
-		if (!dateTimeOffset.HasValue)
+		DateTimeOffset? lockAt = ((view.Kind != "open") ? view.LockAt : null);
+		if (!lockAt.HasValue)
 		{
 			return null;
 		}
-		TimeSpan timeSpan = dateTimeOffset.GetValueOrDefault() - now;
-		return (timeSpan < TimeSpan.Zero) ? TimeSpan.Zero : timeSpan;
+		TimeSpan remaining = lockAt.Value - now;
+		return (remaining < TimeSpan.Zero) ? TimeSpan.Zero : remaining;
 	}
 }

@@ -64,7 +64,7 @@ public sealed class StripState
 		if (Mode != mode)
 		{
 			Mode = mode;
-			this.Changed?.Invoke();
+			Changed?.Invoke();
 		}
 	}
 }

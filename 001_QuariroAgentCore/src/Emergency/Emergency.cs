@@ -43,7 +43,7 @@ public sealed class StopController : IOpenWindow
 	/// <summary>
 	/// These are the only pause lengths IsValidChoice accepts. Any other value gives BadFormat.
 	/// </summary>
-	public static readonly IReadOnlyList<int> PauseMinutes = new int[4] { 30, 60, 120, 240 };
+	public static readonly IReadOnlyList<int> PauseMinutes = new[] { 30, 60, 120, 240 };
 
 	private readonly IStopStore _store;
 
@@ -125,18 +125,15 @@ public sealed class StopController : IOpenWindow
 		_data = data;
 		// A stored pause without a start time or minutes is cleared in memory only. It is not
 		// saved until the next write.
-		if (!(data.Mode == "pause") || data == null || !data.StartWall.HasValue || !data.Minutes.HasValue)
+		if (data.Mode != "pause" || !data.StartWall.HasValue || !data.Minutes.HasValue)
 		{
 			if (data.Mode == "pause")
 			{
-				StopData currentData = _data;
-				int? minutes = null;
-				DateTimeOffset? startWall = null;
-				_data = currentData with
+				_data = _data with
 				{
 					Mode = null,
-					StartWall = startWall,
-					Minutes = minutes
+					StartWall = null,
+					Minutes = null
 				};
 			}
 		}
@@ -193,8 +190,8 @@ public sealed class StopController : IOpenWindow
 			{
 				return new StopAttempt(StopOutcome.LockedOut, _lockout.RemainingSeconds);
 			}
-			byte[] array;
-			if (!IsValidChoice(mode, minutes) || (array = StopPasswordHash.Normalize(typed)) == null)
+			byte[] password;
+			if (!IsValidChoice(mode, minutes) || (password = StopPasswordHash.Normalize(typed)) == null)
 			{
 				return new StopAttempt(StopOutcome.BadFormat);
 			}
@@ -204,26 +201,26 @@ public sealed class StopController : IOpenWindow
 			{
 				return new StopAttempt(StopOutcome.NotAvailable);
 			}
-			List<EmergencyHash> list = Candidates();
-			if (list.Count == 0)
+			List<EmergencyHash> candidates = Candidates();
+			if (candidates.Count == 0)
 			{
 				return new StopAttempt(StopOutcome.NotAvailable);
 			}
-			if (!AnyMatches(list, array))
+			if (!AnyMatches(candidates, password))
 			{
 				return Miss();
 			}
-			DateTimeOffset dateTimeOffset = Now();
-			string text = ((mode == StopMode.Full) ? "full" : "pause");
-			int? value = ((mode == StopMode.Pause) ? minutes : null);
-			StopReport report = new StopReport(dateTimeOffset, "stopped", text, value);
+			DateTimeOffset now = Now();
+			string modeName = ((mode == StopMode.Full) ? "full" : "pause");
+			int? pauseMinutes = ((mode == StopMode.Pause) ? minutes : null);
+			StopReport report = new StopReport(now, "stopped", modeName, pauseMinutes);
 			// The new state is saved before it is assigned. If the save fails, memory, the timer,
 			// the lockout and the outbox are untouched.
 			StopData data = _data with
 			{
-				Mode = text,
-				StartWall = dateTimeOffset,
-				Minutes = value,
+				Mode = modeName,
+				StartWall = now,
+				Minutes = pauseMinutes,
 				Pending = AddReport(report)
 			};
 			if (!_store.Save(data))
@@ -251,8 +248,8 @@ public sealed class StopController : IOpenWindow
 			{
 				return new StopAttempt(StopOutcome.LockedOut, _lockout.RemainingSeconds);
 			}
-			byte[] array = StopPasswordHash.Normalize(typed);
-			if (array == null)
+			byte[] password = StopPasswordHash.Normalize(typed);
+			if (password == null)
 			{
 				return new StopAttempt(StopOutcome.BadFormat);
 			}
@@ -261,7 +258,7 @@ public sealed class StopController : IOpenWindow
 			{
 				return new StopAttempt(StopOutcome.NotAvailable);
 			}
-			if (!AnyMatches(candidates, array))
+			if (!AnyMatches(candidates, password))
 			{
 				return Miss();
 			}
@@ -286,15 +283,15 @@ public sealed class StopController : IOpenWindow
 			}
 			// Both hashes apply together or not at all. Null keeps the current hash, empty clears
 			// it, and an unparsable hash rejects the whole message.
-			if (!TryApply(message.BranchHash, _data.BranchHash, out var result) || !TryApply(message.DeviceHash, _data.DeviceHash, out var result2))
+			if (!TryApply(message.BranchHash, _data.BranchHash, out var branchHash) || !TryApply(message.DeviceHash, _data.DeviceHash, out var deviceHash))
 			{
 				return false;
 			}
 			StopData data = _data with
 			{
 				Version = message.Version,
-				BranchHash = result,
-				DeviceHash = result2
+				BranchHash = branchHash,
+				DeviceHash = deviceHash
 			};
 			if (!_store.Save(data))
 			{
@@ -307,14 +304,13 @@ public sealed class StopController : IOpenWindow
 
 	public void ReportPending()
 	{
-		StopReport[] array;
+		StopReport[] pending;
 		lock (_gate)
 		{
 			// The snapshot is taken under the lock and the sends happen outside it.
-			array = _data.Pending.OrderBy((StopReport r) => r.At).ToArray();
+			pending = _data.Pending.OrderBy(r => r.At).ToArray();
 		}
-		StopReport[] array2 = array;
-		foreach (StopReport report in array2)
+		foreach (StopReport report in pending)
 		{
 			Send(report);
 		}
@@ -327,12 +323,12 @@ public sealed class StopController : IOpenWindow
 			// Acks match on millisecond-truncated time, and every report with that time is
 			// removed.
 			DateTimeOffset key = Truncate(at);
-			List<StopReport> list = _data.Pending.Where((StopReport r) => r.At != key).ToList();
-			if (list.Count != _data.Pending.Count)
+			List<StopReport> remaining = _data.Pending.Where(r => r.At != key).ToList();
+			if (remaining.Count != _data.Pending.Count)
 			{
 				_data = _data with
 				{
-					Pending = list
+					Pending = remaining
 				};
 				Persist();
 			}
@@ -371,17 +367,16 @@ public sealed class StopController : IOpenWindow
 
 	private List<EmergencyHash> Candidates()
 	{
-		List<EmergencyHash> list = new List<EmergencyHash>(2);
-		string[] array = new string[2] { _data.BranchHash, _data.DeviceHash };
-		foreach (string text in array)
+		List<EmergencyHash> candidates = new List<EmergencyHash>(2);
+		foreach (string stored in new[] { _data.BranchHash, _data.DeviceHash })
 		{
-			EmergencyHash emergencyHash = EmergencyHash.Parse(text);
-			if (emergencyHash != null)
+			EmergencyHash hash = EmergencyHash.Parse(stored);
+			if (hash != null)
 			{
-				list.Add(emergencyHash);
+				candidates.Add(hash);
 			}
 		}
-		return list;
+		return candidates;
 	}
 
 	/// <summary>
@@ -389,20 +384,20 @@ public sealed class StopController : IOpenWindow
 	/// </summary>
 	private static bool AnyMatches(List<EmergencyHash> candidates, byte[] password)
 	{
-		bool flag = false;
-		foreach (EmergencyHash item in candidates)
+		bool matched = false;
+		foreach (EmergencyHash candidate in candidates)
 		{
-			flag |= item.MatchesBytes(password);
+			matched |= candidate.MatchesBytes(password);
 		}
-		return flag;
+		return matched;
 	}
 
 	private StopAttempt Miss()
 	{
 		// RegisterMiss returns a positive lockout length in seconds once the lockout is triggered,
 		// otherwise 0.
-		int num = _lockout.RegisterMiss();
-		return new StopAttempt((num > 0) ? StopOutcome.LockedOut : StopOutcome.Wrong, (num > 0) ? num : 0);
+		int lockoutSeconds = _lockout.RegisterMiss();
+		return new StopAttempt((lockoutSeconds > 0) ? StopOutcome.LockedOut : StopOutcome.Wrong, (lockoutSeconds > 0) ? lockoutSeconds : 0);
 	}
 
 	private static bool TryApply(string? incoming, string? current, out string? result)
@@ -430,13 +425,13 @@ public sealed class StopController : IOpenWindow
 	/// </summary>
 	private bool EndUnsafe(bool mustSave)
 	{
-		StopReport item = new StopReport(Now(), "resumed", null, null);
+		StopReport report = new StopReport(Now(), "resumed", null, null);
 		StopData data = _data with
 		{
 			Mode = null,
 			StartWall = null,
 			Minutes = null,
-			Pending = AddReport(item)
+			Pending = AddReport(report)
 		};
 		if (!_store.Save(data) && mustSave)
 		{
@@ -444,19 +439,19 @@ public sealed class StopController : IOpenWindow
 		}
 		_data = data;
 		_pause = null;
-		Send(item);
+		Send(report);
 		return true;
 	}
 
 	private List<StopReport> AddReport(StopReport report)
 	{
 		// Example: 20 pending plus 1 gives 21 sorted by time, and the oldest is dropped.
-		List<StopReport> list = _data.Pending.Append(report).OrderBy((StopReport r) => r.At).ToList();
-		if (list.Count <= MaxPendingReports)
+		List<StopReport> reports = _data.Pending.Append(report).OrderBy(r => r.At).ToList();
+		if (reports.Count <= MaxPendingReports)
 		{
-			return list;
+			return reports;
 		}
-		return list.GetRange(list.Count - MaxPendingReports, MaxPendingReports);
+		return reports.GetRange(reports.Count - MaxPendingReports, MaxPendingReports);
 	}
 
 	private DateTimeOffset Now()
@@ -468,8 +463,8 @@ public sealed class StopController : IOpenWindow
 	{
 		// 10000 ticks = 1 ms. For example, ticks ending in ...12345 lose 2345. The offset is
 		// forced to zero so ack keys compare equal.
-		long num = value.UtcTicks % 10000;
-		return new DateTimeOffset(value.UtcTicks - num, TimeSpan.Zero);
+		long belowMillisecond = value.UtcTicks % TimeSpan.TicksPerMillisecond;
+		return new DateTimeOffset(value.UtcTicks - belowMillisecond, TimeSpan.Zero);
 	}
 
 	private void Send(StopReport report)

@@ -22,20 +22,20 @@ public static class StopPasswordHash
 		{
 			return null;
 		}
-		string text;
+		string normalized;
 		try
 		{
-			text = typed.Trim().Normalize(NormalizationForm.FormC);
+			normalized = typed.Trim().Normalize(NormalizationForm.FormC);
 		}
 		catch (ArgumentException)
 		{
 			return null;
 		}
-		if (text.EnumerateRunes().Count() < 6)
+		if (normalized.EnumerateRunes().Count() < MinChars)
 		{
 			return null;
 		}
-		byte[] bytes = Encoding.UTF8.GetBytes(text);
+		byte[] bytes = Encoding.UTF8.GetBytes(normalized);
 		if (bytes.Length > MaxBytes)
 		{
 			return null;
@@ -49,7 +49,7 @@ public static class StopPasswordHash
 	/// </summary>
 	public static string Create(string password, byte[] salt, int n, int r, int p, int length = 32)
 	{
-		byte[] value = Scrypt.Derive(Normalize(password) ?? throw new ArgumentException("Not a valid stop password.", "password"), salt, n, r, p, length);
-		return string.Create(CultureInfo.InvariantCulture, $"scrypt${n}${r}${p}${Convert.ToBase64String(salt)}${Convert.ToBase64String(value)}");
+		byte[] hash = Scrypt.Derive(Normalize(password) ?? throw new ArgumentException("Not a valid stop password.", nameof(password)), salt, n, r, p, length);
+		return string.Create(CultureInfo.InvariantCulture, $"scrypt${n}${r}${p}${Convert.ToBase64String(salt)}${Convert.ToBase64String(hash)}");
 	}
 }
