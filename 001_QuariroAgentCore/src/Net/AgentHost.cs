@@ -385,7 +385,7 @@ public sealed class AgentHost
         Interlocked.Exchange(ref _heardAt, Environment.TickCount64);
 
         await SendQuietly("hello", new HelloMessage(
-            Protocol: 1,
+            Protocol: ProtocolInfo.Version,
             Platform: "windows",
             AgentVersion: _options.AgentVersion,
             InstallId: _credentials.InstallId,

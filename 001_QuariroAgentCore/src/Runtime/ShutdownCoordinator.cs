@@ -27,7 +27,7 @@ public sealed class ShutdownCoordinator
     private readonly object _gate = new();
     private Pending? _pending;
 
-        /// <param name="sessionRunning">True when the logged-on user has activity to disturb; forced skips the countdown regardless.</param>
+    /// <param name="sessionRunning">True when the logged-on user has activity to disturb; forced skips the countdown regardless.</param>
     public ShutdownCoordinator(IProcessStarter starter, IShutdownCountdown countdown,
         IAgentOutbox outbox, ShutdownCall normal, ShutdownCall forced, Func<bool> sessionRunning)
     {
@@ -37,7 +37,7 @@ public sealed class ShutdownCoordinator
 
     public bool IsPending { get { lock (_gate) return _pending is not null; } }
 
-        public async Task RunAsync(string commandId, bool force, TimeSpan? countdownLength = null)
+    public async Task RunAsync(string commandId, bool force, TimeSpan? countdownLength = null)
     {
         // Built before taking the lock; a refused call disposes it unused.
         var pending = new Pending(commandId, new CancellationTokenSource());

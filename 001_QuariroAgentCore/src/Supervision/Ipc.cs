@@ -203,9 +203,9 @@ public static class SessionViewWire
         try
         {
             if (ProtocolParser.ParseSession(message.Payload) is not SessionViewMessage result ||
-                result.View is not { } device)
+                result.View is not { } sessionView)
                 return false;
-            view = device;
+            view = sessionView;
             return true;
         }
         catch (Exception ex) when (ex is JsonException or ArgumentException or FormatException)

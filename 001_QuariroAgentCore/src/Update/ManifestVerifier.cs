@@ -5,8 +5,8 @@ using System.Text.Json;
 namespace Quariro.Agent.Core.Update;
 
 /// <summary>
-/// The client half of design §19 — A whole manifest is accepted or refused as one. The
-/// gates run in the order §19 fixes: key trust first (so an unknown signer learns nothing
+/// A whole manifest is accepted or refused as one. The
+/// gates run in this order: key trust first (so an unknown signer learns nothing
 /// about the payload), then wholeness, then the platform, then the payload address, and the
 /// anti-freeze and lifetime gates last.
 /// </summary>

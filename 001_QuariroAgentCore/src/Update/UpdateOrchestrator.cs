@@ -6,7 +6,7 @@ using Quariro.Agent.Core.Supervision;
 namespace Quariro.Agent.Core.Update;
 
 /// <summary>
-/// Design §19 update flow made executable. Verification runs before any side effect;
+/// The update flow. Verification runs before any side effect;
 /// nothing is installed unless the computer is locked or the update window is open.
 /// A confirmed replacement is committed; a failed one rolls back to the previous version.
 /// </summary>
