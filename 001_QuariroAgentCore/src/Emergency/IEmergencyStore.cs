@@ -2,7 +2,7 @@ using Quariro.Agent.Core.Infrastructure;
 
 namespace Quariro.Agent.Core.Emergency;
 
-/// <summary>The child's private breakaway record: six salted hashes.</summary>
+/// <summary>The emergency code record: the salted code hashes, the spent ones and the open window.</summary>
 public interface IEmergencyStore
 {
     (CacheStatus Status, EmergencyData? Data) Load();

@@ -1,7 +1,7 @@
 namespace Quariro.Agent.Core.Hardening;
 
 /// <summary>
-/// The registry as the hardening code needs it: DWORD values only, and the child's write permission on a
+/// The registry as the hardening code needs it: DWORD values only, and the customer's write permission on a
 /// key taken away and given back.
 /// </summary>
 public interface IRegistryFacade

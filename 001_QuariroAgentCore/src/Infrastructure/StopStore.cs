@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace Quariro.Agent.Core.Infrastructure;
 
-/// <summary>Outcome of one finished <c>.bat</c> invocation.</summary>
+/// <summary>One stop or resume, as it is reported to the server.</summary>
 /// <remarks>
 /// A record rather than loose fields so a pending entry can never hold a kind without the mode it was requested under. <see cref="Kind"/>
 /// and <see cref="Mode"/> stay strings because they cross the JSON boundary, and an unknown kind or mode must be representable so the server still
@@ -29,7 +29,7 @@ public sealed record StopReport(
 /// </para>
 /// <para>
 /// <see cref="Minutes"/> is nullable rather than zero-defaulted because the distinction is load-bearing: null means an indefinite stop,
-/// non-null means a timed countdown. <see cref="Pending"/> is the finished-<c>.bat</c> outcomes the agent has not yet reported; it rides
+/// non-null means a timed countdown. <see cref="Pending"/> is the stop and resume reports the server has not yet acknowledged; it rides
 /// in this same record because it must survive the same reboot the session does.
 /// </para>
 /// </remarks>

@@ -2,7 +2,7 @@ using Quariro.Agent.Core.Emergency;
 
 namespace Quariro.Agent.Core.Runtime;
 
-/// <summary>The visible end of a stop: the child sees that a remote hold is on. Through this seam rather
+/// <summary>What a stop does to the machine beyond the screen. Through this seam rather
 /// than a concrete overlay, which keeps the agent testable without one.</summary>
 public interface IStopEffects
 {
