@@ -104,20 +104,20 @@ internal sealed class LockScreenEntry
 		{
 			_stop.Begin();
 		}
-	else
-	{
-		// With no exit configured, the chord is left unhandled.
-		return false;
+		else
+		{
+			// With no exit configured, the chord is left unhandled.
+			return false;
+		}
+
+		return true;
 	}
 
-	return true;
-}
-
-public bool OnText(string text)
-{
-	// Only the stop entry receives typed text.
-	return (_stop?.IsActive ?? false) && _stop.OnText(text);
-}
+	public bool OnText(string text)
+	{
+		// Only the stop entry receives typed text.
+		return (_stop?.IsActive ?? false) && _stop.OnText(text);
+	}
 
 	private bool OnAboutKey(Key key)
 	{
