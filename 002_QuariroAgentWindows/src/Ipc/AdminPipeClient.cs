@@ -36,7 +36,7 @@ public sealed class AdminPipeClient : IResumeChannel
             throw new IOException("The service closed the pipe.");
         }
 
-        if (IpcCodec.ReadLength(header, 4096) is not { } length)
+        if (IpcCodec.ReadLength(header, IpcCodec.MaxFrameBytes) is not { } length)
         {
             throw new IOException("Unreadable answer.");
         }
@@ -48,7 +48,7 @@ public sealed class AdminPipeClient : IResumeChannel
         }
 
         // A missing wait time counts as zero seconds.
-        return IpcCodec.Decode(body, 4096) is { Type: IpcType.ResumeResult } answer
+        return IpcCodec.Decode(body, IpcCodec.MaxFrameBytes) is { Type: IpcType.ResumeResult } answer
             ? new StopAttempt(AdminPipe.ParseOutcome(answer.Code), answer.SecondsLeft ?? 0)
             : throw new IOException("Unexpected answer.");
     }

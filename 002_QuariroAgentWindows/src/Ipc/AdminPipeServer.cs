@@ -93,7 +93,7 @@ public sealed class AdminPipeServer : IAsyncDisposable
         }
 
         // A length the codec refuses ends the link before any buffer of that size is made.
-        if (IpcCodec.ReadLength(header, 4096) is not { } length)
+        if (IpcCodec.ReadLength(header, IpcCodec.MaxFrameBytes) is not { } length)
         {
             return;
         }
@@ -104,7 +104,7 @@ public sealed class AdminPipeServer : IAsyncDisposable
             return;
         }
 
-        if (IpcCodec.Decode(body, 4096) is not { Type: IpcType.Resume, Code: { } password })
+        if (IpcCodec.Decode(body, IpcCodec.MaxFrameBytes) is not { Type: IpcType.Resume, Code: { } password })
         {
             return; // a protocol we do not speak: answer nothing, because there is no safe answer
         }

@@ -221,11 +221,11 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
         while (pipe.IsConnected && !_stop.IsCancellationRequested)
         {
             if (!await PipeFraming.ReadExactly(pipe, header, _stop.Token)) return;
-            int? length = IpcCodec.ReadLength(header, 4096);
+            int? length = IpcCodec.ReadLength(header, IpcCodec.MaxFrameBytes);
             if (length is null) return;
             byte[] body = new byte[length.Value];
             if (!await PipeFraming.ReadExactly(pipe, body, _stop.Token)) return;
-            IpcMessage? message = IpcCodec.Decode(body, 4096);
+            IpcMessage? message = IpcCodec.Decode(body, IpcCodec.MaxFrameBytes);
             // Requests are handled one at a time: the next frame is not read until the result has
             // been written.
             if (message is not null && message.Type == IpcType.Emergency &&
@@ -238,19 +238,18 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
                     SecondsLeft: attempt.LockoutSeconds));
                 continue;
             }
-            IpcMessage? stopMessage = IpcCodec.Decode(body, 4096);
-            if (stopMessage is not null && stopMessage.Type == IpcType.Stop &&
-                stopMessage.Code is { } stopDigits && _stopHandler is not null)
+            if (message is not null && message.Type == IpcType.Stop &&
+                message.Code is { } stopDigits && _stopHandler is not null)
             {
                 // A missing or unknown mode becomes None and is still passed to the handler.
-                StopMode mode = stopMessage.Mode switch
+                StopMode mode = message.Mode switch
                 {
                     "pause" => StopMode.Pause,
                     "full" => StopMode.Full,
                     _ => StopMode.None
                 };
                 StopAttempt outcome = await Task.Run(() =>
-                    _stopHandler(new StopRequest(stopDigits, mode, stopMessage.Minutes)));
+                    _stopHandler(new StopRequest(stopDigits, mode, message.Minutes)));
                 await WriteAsync(new IpcMessage(IpcType.StopResult,
                     Code: outcome.Outcome.ToString().ToLowerInvariant(),
                     SecondsLeft: outcome.LockoutSeconds));

@@ -56,11 +56,11 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
                 if (!await PipeFraming.ReadExactly(pipe, header, cancellation)) return;
                 // This cap is higher than the server's 4096 because this side receives session
                 // views and display details.
-                int? length = IpcCodec.ReadLength(header, 131072);
+                int? length = IpcCodec.ReadLength(header, IpcCodec.MaxSessionFrameBytes);
                 if (length is null) return;
                 byte[] body = new byte[length.Value];
                 if (!await PipeFraming.ReadExactly(pipe, body, cancellation)) return;
-                IpcMessage? message = IpcCodec.Decode(body, 131072);
+                IpcMessage? message = IpcCodec.Decode(body, IpcCodec.MaxSessionFrameBytes);
                 if (message is not null) Apply(message);
             }
         }

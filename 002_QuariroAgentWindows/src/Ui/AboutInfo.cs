@@ -19,15 +19,15 @@ public static class AboutInfo
 {
     public static readonly IReadOnlyList<AboutLink> Support =
     [
-        new("واتساب", "WhatsApp", "010 0000 0001", "https://wa.me/201000000001", "\uE8BD"),
-        new("البريد الإلكتروني", "Email", "support@helpdesk.example", "mailto:support@helpdesk.example", "\uE715"),
-        new("الموقع", "Website", "helpdesk.example", "https://helpdesk.example/", "\uE774")
+        new("واتساب", "WhatsApp", "010 0000 0001", "https://wa.me/201000000001", Theme.Glyph.Chat),
+        new("البريد الإلكتروني", "Email", "support@helpdesk.example", "mailto:support@helpdesk.example", Theme.Glyph.Mail),
+        new("الموقع", "Website", "helpdesk.example", "https://helpdesk.example/", Theme.Glyph.Globe)
     ];
 
     public static readonly IReadOnlyList<AboutLink> Developer =
     [
-        new("واتساب", "WhatsApp", "+20 100 000 0002", "https://wa.me/201000000002", "\uE8BD"),
-        new("لينكدإن", "LinkedIn", "developer-profile", "https://www.linkedin.com/in/developer-profile/", "\uE71B")
+        new("واتساب", "WhatsApp", "+20 100 000 0002", "https://wa.me/201000000002", Theme.Glyph.Chat),
+        new("لينكدإن", "LinkedIn", "developer-profile", "https://www.linkedin.com/in/developer-profile/", Theme.Glyph.Link)
     ];
 
     /// <summary>The running build's version, in three parts.</summary>

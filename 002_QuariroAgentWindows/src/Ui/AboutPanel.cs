@@ -26,9 +26,9 @@ internal static class AboutPanel
         Place(grid, Brand(locale), 0);
         // Support always takes column 1 in sky and developer column 2 in gold. Each card's accent
         // also colours its badges and border.
-        Place(grid, ContactCard(locale, "\uEA18", OverlayText.AboutSupportTitle(locale), AboutInfo.Support,
+        Place(grid, ContactCard(locale, Theme.Glyph.Shield, OverlayText.AboutSupportTitle(locale), AboutInfo.Support,
             interactive, Theme.Sky), 1);
-        Place(grid, ContactCard(locale, "\uE943", OverlayText.AboutDeveloperTitle(locale), AboutInfo.Developer,
+        Place(grid, ContactCard(locale, Theme.Glyph.Code, OverlayText.AboutDeveloperTitle(locale), AboutInfo.Developer,
             interactive, Theme.Gold), 2);
         return grid;
     }
@@ -66,7 +66,7 @@ internal static class AboutPanel
             Margin = new Thickness(10, 0, 10, 0)
         };
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, FlowDirection = NeonKit.Flow(locale) };
-        row.Children.Add(NeonKit.Icon("\uE946", 18, Theme.SkyBrush));
+        row.Children.Add(NeonKit.Icon(Theme.Glyph.Info, 18, Theme.SkyBrush));
         row.Children.Add(text);
         return new Border
         {

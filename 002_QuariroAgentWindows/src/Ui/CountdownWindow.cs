@@ -35,7 +35,7 @@ internal sealed class CountdownWindow : Window
         _label = Visuals.Text(OverlayText.Shutdown(locale, (int)duration.TotalSeconds), 26, Theme.Text, FontWeights.Bold);
         _label.MaxWidth = 380;
         _label.Margin = new(6, 0, 6, 0);
-        Content = Visuals.Toast(locale, _label, Theme.Danger, Theme.Gold, "\uE7E8");
+        Content = Visuals.Toast(locale, _label, Theme.Danger, Theme.Gold, Theme.Glyph.Power);
         _timer.Tick += (_, _) => _label.Text = OverlayText.Shutdown(
             _locale,
             Math.Max(0, (int)Math.Ceiling((_endsAt - DateTime.UtcNow).TotalSeconds)));

@@ -13,7 +13,7 @@ namespace Quariro.Agent.Windows.Ui;
 /// </summary>
 internal sealed class EmergencyEntry
 {
-    public const int CodeLength = 14;
+    public const int CodeLength = EmergencyHash.CodeDigits;
 
     private readonly StringBuilder _digits = new();
     private readonly IEmergencyGateway _gateway;

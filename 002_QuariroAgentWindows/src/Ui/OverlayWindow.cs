@@ -49,7 +49,7 @@ internal sealed class OverlayWindow : Window
         };
         lockCard.Children.Add(NeonKit.GlowLogo(170));
         lockCard.Children.Add(NeonKit.NeonText(display.DeviceName, 150, true));
-        lockCard.Children.Add(NeonKit.StatusPill(locale, "\uE72E", OverlayText.Locked(locale), Theme.Gold));
+        lockCard.Children.Add(NeonKit.StatusPill(locale, Theme.Glyph.Lock, OverlayText.Locked(locale), Theme.Gold));
         lockCard.Children.Add(strip);
 
         // The lock card and the info card sit in the same grid cell, and showAbout swaps which one
@@ -174,7 +174,7 @@ internal sealed class OverlayWindow : Window
 
         // Right alignment mirrors with the flow direction, so in Arabic the chip sits at the left
         // edge.
-        Border chip = NeonKit.Chip(locale, "\uE80F", loungeName, Theme.Sky);
+        Border chip = NeonKit.Chip(locale, Theme.Glyph.Home, loungeName, Theme.Sky);
         chip.HorizontalAlignment = HorizontalAlignment.Right;
         chip.VerticalAlignment = VerticalAlignment.Center;
 

@@ -123,7 +123,7 @@ internal sealed class PairingWindow : System.Windows.Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new(0, 4, 0, 0),
         };
-        device.Children.Add(NeonKit.IconTile("\uE7F4", Theme.Gold, 46));
+        device.Children.Add(NeonKit.IconTile(Theme.Glyph.Monitor, Theme.Gold, 46));
         device.Children.Add(new System.Windows.Controls.TextBlock
         {
             Text = deviceName, FontFamily = Theme.Display, FontSize = 34, FontWeight = System.Windows.FontWeights.Bold,
@@ -142,7 +142,7 @@ internal sealed class PairingWindow : System.Windows.Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
             Margin = new(0, 26, 0, 0),
         };
-        right.Children.Add(NeonKit.Icon("\uE946", 22, Theme.Muted));
+        right.Children.Add(NeonKit.Icon(Theme.Glyph.Info, 22, Theme.Muted));
         var hint = Visuals.Text(OverlayText.PairingHint(_locale), 21, Theme.Muted);
         hint.Margin = new(10, 0, 10, 0);
         right.Children.Add(hint);
@@ -155,7 +155,7 @@ internal sealed class PairingWindow : System.Windows.Window
     {
         var left = Visuals.Column(_locale, NeonKit.GlowLogo(150));
         left.Margin = new(0, 0, 18, 0);
-        var status = NeonKit.Glow(NeonKit.IconTile("\uE73E", Theme.Ok, 104), Theme.Ok);
+        var status = NeonKit.Glow(NeonKit.IconTile(Theme.Glyph.Check, Theme.Ok, 104), Theme.Ok);
         status.Margin = new(0, 6, 0, 8);
         var right = Visuals.Column(_locale, status,
             Visuals.Text(OverlayText.Linked(_locale, deviceName), 40, Theme.OkBrush, System.Windows.FontWeights.Bold));

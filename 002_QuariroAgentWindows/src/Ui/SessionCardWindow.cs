@@ -28,12 +28,12 @@ internal sealed class SessionCardWindow : Window
         _openAbout = openAbout;
         SessionWindowKit.Configure(this, locale, CardWidth, 100);
         SizeToContent = SizeToContent.Height;
-        // 62 matches the expanded strip's StripHeight; with the 16 and 6 offsets this leaves room
-        // for the strip above the card, so change both heights together.
-        Top = SystemParameters.WorkArea.Top + 16 + 62 + 6;
+        // The card sits 6 below the expanded strip, which Configure places Margin below the top of
+        // the work area.
+        Top = SystemParameters.WorkArea.Top + SessionWindowKit.Margin + SessionWindowKit.StripHeight + 6;
         // The card stops 16 px above the work-area bottom but never gets shorter than 160. With a
         // work area from 0 to 1040, Top is 84 and MaxHeight is 1040 - 84 - 16 = 940.
-        MaxHeight = Math.Max(160, SystemParameters.WorkArea.Bottom - Top - 16);
+        MaxHeight = Math.Max(160, SystemParameters.WorkArea.Bottom - Top - SessionWindowKit.Margin);
 
         Border card = NeonKit.Card(_body, CardWidth, new Thickness(14, 10, 14, 10));
         // Keeps the card at 330 even when every row is narrow, so the strip and the card line up
@@ -82,7 +82,7 @@ internal sealed class SessionCardWindow : Window
         title.VerticalAlignment = VerticalAlignment.Center;
         title.Margin = new Thickness(8, 0, 8, 0);
 
-        Border about = SessionWindowKit.RoundButton("\uE946", SessionText.About(_locale), _openAbout);
+        Border about = SessionWindowKit.RoundButton(Theme.Glyph.Info, SessionText.About(_locale), _openAbout);
         about.VerticalAlignment = VerticalAlignment.Center;
 
         // Flow follows the locale, so in Arabic the logo, title and About columns mirror as a
@@ -121,7 +121,7 @@ internal sealed class SessionCardWindow : Window
             text.Children.Add(Detail(spent, line.IsSelf));
 
         Border tile = NeonKit.IconTile(
-            line.Spent is null ? "\uE7BF" : "\uE7F4",
+            line.Spent is null ? Theme.Glyph.Cart : Theme.Glyph.Monitor,
             line.IsSelf ? Theme.Gold : Theme.Sky,
             26);
         return Line(tile, text, line.AmountMinor, currency, 14);

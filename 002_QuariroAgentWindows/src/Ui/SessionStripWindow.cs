@@ -16,7 +16,7 @@ namespace Quariro.Agent.Windows.Ui;
 internal sealed class SessionStripWindow : Window
 {
     private const double StripWidth = 330;
-    private const double StripHeight = 62;
+    private const double StripHeight = SessionWindowKit.StripHeight;
     private const double BadgeWidth = 92;
     private const double BadgeHeight = 44;
     private const double HandleSize = 46;
@@ -35,7 +35,7 @@ internal sealed class SessionStripWindow : Window
     private readonly TextBlock _costLabel;
     private readonly TextBlock _cost = SessionWindowKit.Value("", 16, Theme.GoldBrush);
     private readonly TextBlock _offline;
-    private readonly TextBlock _chevron = NeonKit.Icon("\uE70D", 9,
+    private readonly TextBlock _chevron = NeonKit.Icon(Theme.Glyph.ChevronDown, 9,
         Theme.SkyBrush);
     private readonly Border _strip;
     private readonly Border _badge;
@@ -103,12 +103,12 @@ internal sealed class SessionStripWindow : Window
         Height = height;
         // Recomputed after the size change so the window stays anchored 16 px from the work-area's
         // right edge. With a right edge of 1920 and the 92-wide badge, Left is 1812.
-        Left = SystemParameters.WorkArea.Right - Width - 16;
+        Left = SystemParameters.WorkArea.Right - Width - SessionWindowKit.Margin;
     }
 
     public void SetCardOpen(bool open)
     {
-        _chevron.Text = open ? "\uE70E" : "\uE70D";
+        _chevron.Text = open ? Theme.Glyph.ChevronUp : Theme.Glyph.ChevronDown;
     }
 
     private double RestingOpacity => _solid ? 1 : RestOpacity;
@@ -173,9 +173,9 @@ internal sealed class SessionStripWindow : Window
         StackPanel spend = Stack(label, _cost, _offline);
         spend.Margin = new Thickness(6, 0, 8, 0);
 
-        Border minimizeButton = SessionWindowKit.RoundButton("\uE921",
+        Border minimizeButton = SessionWindowKit.RoundButton(Theme.Glyph.Minimize,
             SessionText.Minimize(_locale), minimize);
-        Border closeButton = SessionWindowKit.RoundButton("\uE8BB",
+        Border closeButton = SessionWindowKit.RoundButton(Theme.Glyph.Close,
             SessionText.Close(_locale), close);
         StackPanel buttons = Stack(minimizeButton, closeButton);
 

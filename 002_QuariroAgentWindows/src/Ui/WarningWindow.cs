@@ -38,7 +38,7 @@ internal sealed class WarningWindow : Window
         _label = Visuals.Text(OverlayText.Warning(locale, untilLock), 22, Theme.Text, FontWeights.Bold);
         _label.MaxWidth = 340;
         _label.Margin = new(6, 0, 6, 0);
-        Content = Visuals.Toast(locale, _label, Theme.Gold, Theme.Gold, "\uE121");
+        Content = Visuals.Toast(locale, _label, Theme.Gold, Theme.Gold, Theme.Glyph.Clock);
         _timer.Tick += (_, _) => Update();
         Loaded += (_, _) =>
         {
