@@ -22,7 +22,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
     private TaskCompletionSource<EmergencyAttempt>? _reply;
     private TaskCompletionSource<StopAttempt>? _stopReply;
 
-    /// <summary>The service's current sharing window, after every (re)connect.</summary>
+    /// <summary>The service's current session view, after every (re)connect.</summary>
     public event Action<SessionView>? SessionViewReceived;
 
     /// <summary>The service's online state, as it reports it.</summary>

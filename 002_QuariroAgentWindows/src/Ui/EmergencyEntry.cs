@@ -6,8 +6,8 @@ using Quariro.Agent.Core.Emergency;
 namespace Quariro.Agent.Windows.Ui;
 
 /// <summary>
-/// The shared EMERGENCY keypad entry, used by the settings panel AND the
-/// ping window. A busy gate ignores further input while the loopback call
+/// The shared EMERGENCY keypad entry, used by the lock screen's entry.
+/// A busy gate ignores further input while the loopback call
 /// is in flight, and every failure path resolves to a neutral result on a
 /// cleared entry (never a panel stuck busy).
 /// </summary>

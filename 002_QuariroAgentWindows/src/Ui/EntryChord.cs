@@ -4,8 +4,8 @@ namespace Quariro.Agent.Windows.Ui;
 
 /// <summary>
 /// The canonical emergency-gesture recognition, shared by every entry
-/// surface: the settings panel and the ping window both route their
-/// keyboard here. Pure, so the recognition is testable without a WPF
+/// surface: the lock screen, the emergency entry and the stop entry route
+/// their keyboard here. Pure, so the recognition is testable without a WPF
 /// fixture.
 /// </summary>
 internal static class EntryChord

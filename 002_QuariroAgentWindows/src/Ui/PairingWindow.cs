@@ -6,7 +6,7 @@ using Color = System.Windows.Media.Color;
 namespace Quariro.Agent.Windows.Ui;
 
 /// <summary>
-/// The laptop's announcement of its pairing code: a topmost window with the logo and
+/// The PC's announcement of its pairing code: a topmost window with the logo and
 /// title on one side and the code on the other.
 /// </summary>
 internal sealed class PairingWindow : System.Windows.Window

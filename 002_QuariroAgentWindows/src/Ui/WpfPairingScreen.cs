@@ -3,7 +3,7 @@ using Quariro.Agent.Core.Net;
 
 namespace Quariro.Agent.Windows.Ui;
 
-/// <summary>The pairing code, shown right there on the laptop for a short while.</summary>
+/// <summary>The pairing code, shown right there on the PC for a short while.</summary>
 public sealed class WpfPairingScreen : IPairingScreen
 {
     private readonly System.Windows.Threading.Dispatcher _dispatcher;

@@ -3,7 +3,7 @@ using Quariro.Agent.Core.Runtime;
 
 namespace Quariro.Agent.Windows.Ui;
 
-/// <summary>The agent's interface to the laptop-shutdown countdown window.</summary>
+/// <summary>The agent's interface to the PC-shutdown countdown window.</summary>
 public sealed class WpfShutdownCountdown : IShutdownCountdown
 {
     private readonly System.Windows.Threading.Dispatcher _dispatcher;
