@@ -11,7 +11,7 @@ public sealed class AdminPipeClient : IResumeChannel
 {
     private readonly string _pipeName;
 
-    public AdminPipeClient() : this("quariro-agent-admin") { }
+    public AdminPipeClient() : this(PipeNames.Admin) { }
 
     internal AdminPipeClient(string pipeName) => _pipeName = pipeName;
 

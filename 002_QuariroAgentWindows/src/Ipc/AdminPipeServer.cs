@@ -22,7 +22,7 @@ public sealed class AdminPipeServer : IAsyncDisposable
 
     /// <param name="resume">Runs on a worker so a slow password check never blocks the pipe.</param>
     public AdminPipeServer(Func<string, StopAttempt> resume)
-        : this(resume, "quariro-agent-admin", SystemAndAdministrators) { }
+        : this(resume, PipeNames.Admin, SystemAndAdministrators) { }
 
     internal AdminPipeServer(Func<string, StopAttempt> resume, string pipeName, Func<PipeSecurity> security)
     {

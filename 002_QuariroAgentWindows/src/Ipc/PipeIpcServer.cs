@@ -41,7 +41,7 @@ public sealed class PipeIpcServer : IAsyncDisposable, IIpcOutbox
     public PipeIpcServer(Func<int?> launchedProcessId,
         Func<string, EmergencyAttempt>? emergency = null,
         Func<StopRequest, StopAttempt>? stop = null)
-        : this(launchedProcessId, emergency, "quariro-agent-overlay", SystemOnly, stop) { }
+        : this(launchedProcessId, emergency, PipeNames.Overlay, SystemOnly, stop) { }
 
     internal PipeIpcServer(Func<int?> launchedProcessId,
         Func<string, EmergencyAttempt>? emergency,

@@ -37,7 +37,7 @@ public sealed class PipeOverlayClient : IEmergencyGateway, IStopGateway
     }
 
     public Task RunAsync(CancellationToken cancellation) =>
-        RunAsync("quariro-agent-overlay", cancellation);
+        RunAsync(PipeNames.Overlay, cancellation);
 
     internal async Task RunAsync(string pipeName, CancellationToken cancellation)
     {
