@@ -386,7 +386,7 @@ public sealed class AgentHost
 
         await SendQuietly("hello", new HelloMessage(
             Protocol: ProtocolInfo.Version,
-            Platform: "windows",
+            Platform: ProtocolInfo.Platform,
             AgentVersion: _options.AgentVersion,
             InstallId: _credentials.InstallId,
             Hardening: ReadHardening()));

@@ -125,7 +125,7 @@ public sealed class PairingFlow
         {
             try
             {
-                request = await _api.RequestAsync("windows", _agentVersion, installId, _hostname, cancellation);
+                request = await _api.RequestAsync(ProtocolInfo.Platform, _agentVersion, installId, _hostname, cancellation);
             }
             catch (Exception exception) when (IsTransient(exception, cancellation))
             {
