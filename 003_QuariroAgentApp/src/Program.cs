@@ -29,7 +29,7 @@ public static partial class Program
         {
             return mode switch
             {
-                "run" => RunV1(),
+                "run" => Run(),
                 "service" => Service.Run(args, Version),
                 "overlay" => RunOverlay(),
                 "doctor" => Doctor(args),

@@ -20,7 +20,7 @@ public static partial class Program
     /// composition without what only the service has (pipes, admin pipe, launcher, supervisor,
     /// session watch, policy keeper). The WPF pieces stand where the service has their pipe twins.
     /// </summary>
-    private static int RunV1()
+    private static int Run()
     {
         FreeConsole();
         var folder = ProgramDataFolder.Ensure();
