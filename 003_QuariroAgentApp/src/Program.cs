@@ -5,6 +5,7 @@ using System.Security.Principal;
 using System.Text.Json;
 using System.Windows;
 using Quariro.Agent.Core.Hardening;
+using Quariro.Agent.Core.Supervision;
 using Quariro.Agent.Windows;
 using Quariro.Agent.Windows.Ipc;
 using Quariro.Agent.Windows.Ui;
@@ -118,9 +119,8 @@ public static partial class Program
                 // failed on anything else. Wind down instead of committing a window that can no
                 // longer be closed.
             }
-            Action shutdown = () => app.Shutdown(1);
             // Shutdown has to run on the dispatcher thread, hence the Invoke.
-            app.Dispatcher.Invoke(shutdown);
+            app.Dispatcher.Invoke(() => app.Shutdown(1));
         });
         // Returns the code given to Shutdown, so the process exits 1 once the pipe session ends.
         return app.Run();
@@ -137,9 +137,8 @@ public static partial class Program
         // filtered out, so it counts as non-administrator.
         bool administrator = new WindowsPrincipal(WindowsIdentity.GetCurrent())
             .IsInRole(WindowsBuiltInRole.Administrator);
-        Func<string?> readPassword = ReadPasswordWithoutEcho;
         return ResumeCommand.RunAsync(
-                administrator, readPassword, new AdminPipeClient(), Console.Out, Console.Error)
+                administrator, ReadPasswordWithoutEcho, new AdminPipeClient(), Console.Out, Console.Error)
             .GetAwaiter().GetResult();
     }
 
@@ -173,7 +172,7 @@ public static partial class Program
             else if (!char.IsControl(key.KeyChar))
             {
                 // Input is capped at 80 characters; further keys are silently dropped.
-                if (buffer.Length < 80)
+                if (buffer.Length < IpcCodec.MaxTextChars)
                 {
                     buffer.Append(key.KeyChar);
                 }
