@@ -4,7 +4,7 @@ using Quariro.Agent.Windows.Ipc;
 
 namespace Quariro.Agent.App;
 
-/// <summary>Forwards the shutdown countdown to the guard over its pipe.</summary>
+/// <summary>Forwards the shutdown countdown to the overlay over its pipe.</summary>
 internal sealed class IpcCountdown : IShutdownCountdown
 {
     private readonly PipeIpcServer _server;
@@ -19,7 +19,7 @@ internal sealed class IpcCountdown : IShutdownCountdown
     }
 
     /// <summary>
-    /// Zero seconds on the same shutdown warning tells the guard to close the countdown.
+    /// Zero seconds on the same shutdown warning tells the overlay to close the countdown.
     /// </summary>
     public void Close() =>
         _server.Send(new IpcMessage(IpcType.Warn, SecondsLeft: 0, Code: "shutdown"));
